@@ -1,0 +1,114 @@
+namespace IxleVel.SharedContracts;
+
+using System.Text.Json;
+
+/// <summary>
+/// The vault's membership chain. Every signer is resolved from the chain itself.
+/// </summary>
+public static class VaultChain
+{
+    public static SignedVaultLink Genesis(Guid vaultId, Guid tenantId, VaultMemberKeys founder, VaultDeviceKeys founderKeys, VaultMemberKeys recovery, DateTimeOffset now)
+    {
+        if (recovery.DeviceId != Guid.Empty) throw new ArgumentException("The recovery identity's device id must be empty.", nameof(recovery));
+        return Sign(new VaultLinkBody
+        {
+            VaultId = vaultId, TenantId = tenantId, Seq = 0, Prev = null,
+            Action = "genesis", Member = founder, Recovery = recovery,
+            Epoch = 1, SignerDeviceId = founder.DeviceId, CreatedAt = now,
+        }, founderKeys);
+    }
+
+    public static SignedVaultLink Add(VaultChainState state, VaultMemberKeys member, Guid signerDeviceId, VaultDeviceKeys signerKeys, DateTimeOffset now)
+    {
+        return Sign(new VaultLinkBody
+        {
+            VaultId = state.VaultId, TenantId = state.TenantId, Seq = state.Length, Prev = state.HeadHash,
+            Action = "add", Member = member, Epoch = state.Epoch,
+            SignerDeviceId = signerDeviceId, CreatedAt = now,
+        }, signerKeys);
+    }
+
+    public static SignedVaultLink Remove(VaultChainState state, Guid deviceId, Guid signerDeviceId, VaultDeviceKeys signerKeys, DateTimeOffset now)
+    {
+        return Sign(new VaultLinkBody
+        {
+            VaultId = state.VaultId, TenantId = state.TenantId, Seq = state.Length, Prev = state.HeadHash,
+            Action = "remove", RemovedDeviceId = deviceId, Epoch = state.Epoch + 1,
+            SignerDeviceId = signerDeviceId, CreatedAt = now,
+        }, signerKeys);
+    }
+
+    public static VaultChainResult Verify(IReadOnlyList<SignedVaultLink> links, Guid tenantId, Guid? expectedVaultId = null)
+    {
+        if (links.Count == 0) return Fail("The chain is empty.");
+        VaultChainState? state = null;
+        for (var i = 0; i < links.Count; i++)
+        {
+            var signed = links[i];
+            var body = signed.TryReadBody();
+            if (body is null || body.Version != 1) return Fail($"Link {i} is unreadable.");
+            if (body.Seq != i || body.TenantId != tenantId) return Fail($"Link {i} is out of sequence or belongs to another organisation.");
+            byte[] canonical;
+            byte[] signature;
+            try
+            {
+                canonical = Convert.FromBase64String(signed.Body);
+                signature = Convert.FromBase64String(signed.Signature);
+            }
+            catch (FormatException)
+            {
+                return Fail($"Link {i} is malformed.");
+            }
+            if (i == 0)
+            {
+                if (body.Action != "genesis" || body.Prev is not null || body.Epoch != 1
+                    || body.Member is null || body.Member.DeviceId == Guid.Empty
+                    || body.Recovery is null || body.Recovery.DeviceId != Guid.Empty
+                    || body.SignerDeviceId != body.Member.DeviceId
+                    || (expectedVaultId is not null && body.VaultId != expectedVaultId))
+                    return Fail("The first link is not a valid genesis.");
+                if (!VaultCrypto.Verify(body.Member.SigningKey, canonical, signature))
+                    return Fail("The genesis signature is invalid.");
+                state = new VaultChainState(body.VaultId, tenantId, body.Recovery);
+                state.AddMember(body.Member);
+            }
+            else
+            {
+                if (body.VaultId != state!.VaultId || body.Prev != state.HeadHash)
+                    return Fail($"Link {i} does not follow the previous link.");
+                var signer = state.Signer(body.SignerDeviceId);
+                if (signer is null) return Fail($"Link {i} is signed by a device that is not a member.");
+                if (!VaultCrypto.Verify(signer.SigningKey, canonical, signature))
+                    return Fail($"Link {i} has an invalid signature.");
+                switch (body.Action)
+                {
+                    case "add":
+                        if (body.Member is null || body.Member.DeviceId == Guid.Empty
+                            || body.Epoch != state.Epoch || state.EverMember(body.Member.DeviceId))
+                            return Fail($"Link {i} is not a valid add.");
+                        state.AddMember(body.Member);
+                        break;
+                    case "remove":
+                        if (body.RemovedDeviceId is not { } removed || !state.IsMember(removed)
+                            || body.Epoch != state.Epoch + 1 || state.Members.Count <= 1)
+                            return Fail($"Link {i} is not a valid remove.");
+                        state.RemoveMember(removed, body.Epoch);
+                        state.Epoch = body.Epoch;
+                        break;
+                    default: return Fail($"Link {i} has an unknown action.");
+                }
+            }
+            state!.Length = i + 1;
+            state.HeadHash = signed.Hash();
+        }
+        return new VaultChainResult(state, null);
+    }
+
+    private static SignedVaultLink Sign(VaultLinkBody body, VaultDeviceKeys signer)
+    {
+        var canonical = JsonSerializer.SerializeToUtf8Bytes(body, VaultSchema.Json);
+        return new SignedVaultLink { Body = Convert.ToBase64String(canonical), Signature = Convert.ToBase64String(signer.Sign(canonical)) };
+    }
+
+    private static VaultChainResult Fail(string error) => new(null, error);
+}

@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace IxleVel.SharedContracts;
+
+[DataClassification(DataClassification.LocalPersonal)]
+public sealed record VaultManualEntry
+{
+    [JsonPropertyName("v")]
+    public int Version { get; init; } = 1;
+
+    [JsonPropertyName("source")]
+    public required string Source { get; init; }
+
+    [JsonPropertyName("entry")]
+    public required ManualTimeEntry Entry { get; init; }
+}

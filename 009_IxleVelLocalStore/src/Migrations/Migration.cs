@@ -1,0 +1,3 @@
+namespace IxleVel.LocalStore.Migrations;
+
+internal sealed record Migration(int Version, string Name, string Sql);
