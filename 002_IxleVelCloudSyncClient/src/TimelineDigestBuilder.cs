@@ -54,7 +54,7 @@ public static class TimelineDigestBuilder
         foreach (var segment in segments.OrderBy(s => s.StartedAt))
         {
             var labels = assignments.TryGetValue(segment.SegmentId, out var found) ? found : Array.Empty<EffectiveAssignment>();
-            var isDesktop = segment.Kind == SegmentKind.ActiveWork;
+            var isDesktop = segment.Kind == SegmentKind.Active;
 
             reported.Add(new DigestSegment
             {
@@ -115,8 +115,8 @@ public static class TimelineDigestBuilder
             Segments = reported.OrderBy(r => r.StartedAt).ToList(),
             Totals = new DigestTotals
             {
-                ActiveSeconds = segments.Where(s => s.Kind == SegmentKind.ActiveWork).Sum(s => s.ActiveSeconds),
-                IdleSeconds = segments.Sum(s => s.Kind is SegmentKind.ActiveWork or SegmentKind.Idle ? s.IdleSeconds : 0),
+                ActiveSeconds = segments.Where(s => s.Kind == SegmentKind.Active).Sum(s => s.ActiveSeconds),
+                IdleSeconds = segments.Sum(s => s.Kind is SegmentKind.Active or SegmentKind.Idle ? s.IdleSeconds : 0),
                 ManualSeconds = manualSeconds,
             },
         };

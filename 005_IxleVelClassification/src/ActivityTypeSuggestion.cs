@@ -50,7 +50,7 @@ public static class ActivityTypeHeuristics
     {
         ArgumentNullException.ThrowIfNull(segment);
 
-        if (segment.Kind != SegmentKind.ActivitySegment || segment.Context is null)
+        if (segment.Kind != SegmentKind.Active || segment.Context is null)
         {
             return null;
         }

@@ -23,7 +23,7 @@ public static class CalendarCorrelator
 
         foreach (var segment in segments)
         {
-            if (segment.Kind != SegmentKind.Focus || segment.Context is null)
+            if (segment.Kind != SegmentKind.Active || segment.Context is null)
                 continue;
             if (!Families.Contains(segment.Context.ApplicationFamily))
                 continue;

@@ -42,7 +42,7 @@ public static partial class MailCorrelator
 
         foreach (ActivitySegment segment in segments)
         {
-            if (segment.Kind != SegmentKind.WorkSegment)
+            if (segment.Kind != SegmentKind.Active)
             {
                 continue;
             }

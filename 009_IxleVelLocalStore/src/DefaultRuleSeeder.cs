@@ -68,7 +68,7 @@ public static class DefaultRuleSeeder
         {
             rules.CreateRule(
                 name: $"Default: {family}",
-                predicate: new RulePredicate(StructuralFamily: family),
+                predicate: new RulePredicate(ApplicationFamily: family),
                 activityTypeLabelId: EnsureActivityTypeLabel(activityType),
                 mode: "future_only",
                 priority: DefaultPriority,
@@ -80,7 +80,7 @@ public static class DefaultRuleSeeder
         {
             rules.CreateRule(
                 name: $"Default: {domain}",
-                predicate: new RulePredicate(Domain: domain),
+                predicate: new RulePredicate(DomainPattern: domain),
                 activityTypeLabelId: EnsureActivityTypeLabel(activityType),
                 mode: "future_only",
                 priority: DefaultPriority,

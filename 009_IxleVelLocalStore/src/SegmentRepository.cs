@@ -422,7 +422,7 @@ public sealed class SegmentRepository
                     ProcessName = reader.GetString(6),
                     ApplicationName = reader.IsDBNull(7) ? null : reader.GetString(7),
                     ApplicationFamily = reader.IsDBNull(8)
-                        ? ApplicationFamily.Unknown
+                        ? ApplicationFamilies.Unknown
                         : reader.GetString(8),
                     WindowTitle = reader.IsDBNull(9) ? null : reader.GetString(9),
                     Domain = reader.IsDBNull(22) ? null : reader.GetString(22),

@@ -21,20 +21,20 @@ public sealed class LegalPack : IIndustryPack
 
     private static readonly (string Name, RulePredicate Predicate, string LabelName)[] Rules =
     [
-        ("Westlaw legal research", new RulePredicate(ResourceName: "*westlaw.com"), "legal_research"),
+        ("Westlaw legal research", new RulePredicate(DomainPattern: "*westlaw.com"), "legal_research"),
         ("LexisNexis legal research",
-            new RulePredicate(ResourceName: "*lexisnexis.com"), "legal_research"),
-        ("Lexis+ legal research", new RulePredicate(ResourceName: "*.lexis.com"), "legal_research"),
-        ("Practical Law research", new RulePredicate(ResourceName: "*practicallaw.com"), "legal_research"),
-        ("HeinOnline research", new RulePredicate(ResourceName: "*heinonline.org"), "legal_research"),
+            new RulePredicate(DomainPattern: "*lexisnexis.com"), "legal_research"),
+        ("Lexis+ legal research", new RulePredicate(DomainPattern: "*.lexis.com"), "legal_research"),
+        ("Practical Law research", new RulePredicate(DomainPattern: "*practicallaw.com"), "legal_research"),
+        ("HeinOnline research", new RulePredicate(DomainPattern: "*heinonline.org"), "legal_research"),
         // iManage is matched on the document name rather than the resource name.
-        ("iManage document work", new RulePredicate(DocumentName: "*iManage*"), "document_drafting"),
-        ("NetDocuments", new RulePredicate(ResourceName: "*netdocuments.com"), "document_drafting"),
-        ("PACER court filing", new RulePredicate(ResourceName: "*pacer*"), "court_filing"),
-        ("US Courts e-filing", new RulePredicate(ResourceName: "*.uscourts.gov"), "court_filing"),
-        ("Relativity e-discovery", new RulePredicate(ResourceName: "*relativity*"), "discovery_review"),
-        ("Everlaw e-discovery", new RulePredicate(ResourceName: "*everlaw.com"), "discovery_review"),
-        ("Clio practice management", new RulePredicate(ResourceName: "*clio.com"), "billing_admin"),
+        ("iManage document work", new RulePredicate(TitlePattern: "*iManage*"), "document_drafting"),
+        ("NetDocuments", new RulePredicate(DomainPattern: "*netdocuments.com"), "document_drafting"),
+        ("PACER court filing", new RulePredicate(DomainPattern: "*pacer*"), "court_filing"),
+        ("US Courts e-filing", new RulePredicate(DomainPattern: "*.uscourts.gov"), "court_filing"),
+        ("Relativity e-discovery", new RulePredicate(DomainPattern: "*relativity*"), "discovery_review"),
+        ("Everlaw e-discovery", new RulePredicate(DomainPattern: "*everlaw.com"), "discovery_review"),
+        ("Clio practice management", new RulePredicate(DomainPattern: "*clio.com"), "billing_admin"),
     ];
 
     public void Seed(LabelCatalogRepository catalog, RuleRepository rules)

@@ -95,7 +95,7 @@ public sealed class BillableTimeService
         IReadOnlyList<EffectiveAssignment> effective,
         IReadOnlyList<IxleVel.Agent.Core.Labelling.ClassificationRule> ruleSet)
     {
-        var assigned = effective.FirstOrDefault(e => e.Label.Kind == LabelKind.Activity);
+        var assigned = effective.FirstOrDefault(e => e.Label.Kind == LabelKind.ActivityType);
         if (assigned is not null) return assigned.Label.Name;
 
         var match = RuleEngine.Evaluate(segment, ruleSet);
@@ -117,7 +117,7 @@ public sealed class BillableTimeService
         ActivitySegment segment,
         IReadOnlyList<EffectiveAssignment> effective)
     {
-        var assigned = effective.FirstOrDefault(e => e.Label.Kind == LabelKind.Matter);
+        var assigned = effective.FirstOrDefault(e => e.Label.Kind == LabelKind.Project);
         if (assigned is not null) return assigned.Label.Name;
 
         var client = effective.FirstOrDefault(e => e.Label.Kind == LabelKind.Client);

@@ -52,7 +52,7 @@ public sealed class ReportService
         {
             var offset = TimeZoneInfo.Local.GetUtcOffset(day.ToDateTime(TimeOnly.MinValue));
             var work = _segments.GetSegmentsForDay(day, offset)
-                .Where(s => s.Kind == Agent.Core.Models.SegmentKind.Work && s.ActiveSeconds > 0)
+                .Where(s => s.Kind == Agent.Core.Models.SegmentKind.Active && s.ActiveSeconds > 0)
                 .ToList();
             var assignmentsBySegment = _assignments.GetAssignmentsForSegments(work.Select(s => s.SegmentId));
 
@@ -71,7 +71,7 @@ public sealed class ReportService
                     Seconds: segment.ActiveSeconds,
                     Client: client,
                     Task: task?.Name,
-                    Billable: chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Billable)?.Label.Name,
+                    Billable: chain.FirstOrDefault(e => e.Label.Kind == LabelKind.BillableStatus)?.Label.Name,
                     Source: "desktop"));
             }
 

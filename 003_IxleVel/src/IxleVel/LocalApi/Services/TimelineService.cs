@@ -49,7 +49,7 @@ public sealed class TimelineService
             .OrderBy(s => s.StartedAt).ToList();
 
         var families = agent
-            .Where(s => s.Kind == SegmentKind.AppFocus)
+            .Where(s => s.Kind == SegmentKind.Active)
             .GroupBy(s => s.Context?.ApplicationFamily ?? "unknown")
             .Select(g => new FamilyTotalDto(g.Key,
                 g.Sum(s => s.ActiveSeconds), g.Sum(s => s.IdleSeconds)))
@@ -57,13 +57,13 @@ public sealed class TimelineService
 
         return new DaySummaryDto(
             day,
-            agent.Where(s => s.Kind == SegmentKind.AppFocus).Sum(s => s.ActiveSeconds),
-            agent.Sum(s => s.Kind is SegmentKind.Idle or SegmentKind.AppFocus ? s.IdleSeconds : 0),
-            agent.Where(s => s.Kind is SegmentKind.ScreenLocked or SegmentKind.Sleep)
+            agent.Where(s => s.Kind == SegmentKind.Active).Sum(s => s.ActiveSeconds),
+            agent.Sum(s => s.Kind is SegmentKind.Idle or SegmentKind.Active ? s.IdleSeconds : 0),
+            agent.Where(s => s.Kind is SegmentKind.Private or SegmentKind.Excluded)
                 .Sum(s => s.ActiveSeconds + s.IdleSeconds),
-            agent.Count(s => s.Kind == SegmentKind.AppFocus &&
+            agent.Count(s => s.Kind == SegmentKind.Active &&
                 (s.EndReason is "app_change" or "title_change")),
-            agent.Where(s => s.Kind == SegmentKind.AppFocus)
+            agent.Where(s => s.Kind == SegmentKind.Active)
                 .Select(s => s.ActiveSeconds).DefaultIfEmpty(0).Max(),
             families);
     }

@@ -538,12 +538,12 @@ public class Home : ComponentBase, IDisposable
                 break;
 
             case "bulk_title":
-                var n = Labelling.AssignBulk(_day, new RulePredicate(TitleContains: _modalPattern), _modalLabelId);
+                var n = Labelling.AssignBulk(_day, new RulePredicate(TitlePattern: _modalPattern), _modalLabelId);
                 _modalMessage = $"Labelled {n} segment(s).";
                 break;
 
             case "rule":
-                var (_, retroactive) = Labelling.CreateRule($"Auto: {_modalPattern}", new RulePredicate(TitleContains: _modalPattern), _modalLabelId);
+                var (_, retroactive) = Labelling.CreateRule($"Auto: {_modalPattern}", new RulePredicate(TitlePattern: _modalPattern), _modalLabelId);
                 _modalMessage = $"Rule created; {retroactive} historical segment(s) labelled.";
                 break;
         }
