@@ -1,4 +1,4 @@
-using IxleVel.Contracts.Vault;
+using IxleVel.SharedContracts;
 
 namespace IxleVel.Cloud.SyncClient;
 

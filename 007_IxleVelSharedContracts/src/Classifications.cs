@@ -12,6 +12,13 @@ public enum DataClassification
     SharedModelEligible
 }
 
+/// <summary>Marks how far a contract type or field may travel (<see cref="DataClassification"/>).</summary>
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Property)]
+public sealed class DataClassificationAttribute(DataClassification level) : Attribute
+{
+    public DataClassification Level { get; } = level;
+}
+
 [DataClassification(DataClassification.SharedModelEligible)]
 [JsonConverter(typeof(JsonStringEnumConverter<InteractionMode>))]
 public enum InteractionMode

@@ -35,3 +35,14 @@ public sealed record SignedSharedActivityModel(
 	[property: JsonPropertyName("model")] SharedActivityModel Model,
 	[property: JsonPropertyName("signature")] string Signature,
 	[property: JsonPropertyName("key_id")] string KeyId);
+
+/// <summary>
+/// A shared naive-Bayes activity model over <see cref="SharedModelVocabulary"/>'s features: log
+/// priors per activity type and log likelihoods per feature value and activity type.
+/// </summary>
+public sealed record SharedActivityModel(
+	[property: JsonPropertyName("model_version")] string ModelVersion,
+	[property: JsonPropertyName("vocabulary_version")] string VocabularyVersion,
+	[property: JsonPropertyName("privacy")] SharedModelPrivacy Privacy,
+	[property: JsonPropertyName("label_priors")] IReadOnlyList<LabelPrior> LabelPriors,
+	[property: JsonPropertyName("feature_likelihoods")] IReadOnlyList<FeatureLikelihood> FeatureLikelihoods);
