@@ -18,9 +18,9 @@ namespace IxleVel.Classification;
 /// </remarks>
 public sealed record LabelledExample(
     string ResourceName,
-    string Domain,
-    string ProcessName,
-    string ApplicationFamily,
+    string? Domain,
+    string? ProcessName,
+    string? ApplicationFamily,
     string LabelId,
     LabelKind Kind,
     string LabelName,
@@ -58,10 +58,10 @@ internal sealed class ExampleKeys
     }
 
     public string Context { get; }
-    public string WorkItem { get; }
-    public string Resource { get; }
-    public string Domain { get; }
-    public string ProgramTitle { get; }
-    public string Process { get; }
-    public string Site { get; }
+    public string? WorkItem { get; }
+    public string? Resource { get; }
+    public string? Domain { get; }
+    public string? ProgramTitle { get; }
+    public string? Process { get; }
+    public string? Site { get; }
 }

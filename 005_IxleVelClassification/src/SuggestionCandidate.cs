@@ -7,7 +7,7 @@ namespace IxleVel.Classification;
 /// for it, and the sources behind it.
 /// </summary>
 public sealed record SuggestionCandidate(
-    string LabelId,
+    string? LabelId,
     string LabelName,
     LabelKind Kind,
     double Confidence,

@@ -41,7 +41,8 @@ public sealed class LorraraFeedClient
                 ? await response.Content.ReadFromJsonAsync<LorraraCatalogue>(Json, ct)
                 : null;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
+            or InvalidOperationException or NotSupportedException)
         {
             return null;
         }
@@ -76,7 +77,8 @@ public sealed class LorraraFeedClient
             var body = await response.Content.ReadFromJsonAsync<Response>(Json, ct);
             return new LorraraFeedResult(body?.Imported ?? request.Entries.Count, body?.Skipped ?? 0, null);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
+            or InvalidOperationException or NotSupportedException)
         {
             return new LorraraFeedResult(0, 0, ex.Message);
         }
