@@ -69,8 +69,8 @@ public static class DefaultRuleSeeder
             rules.CreateRule(
                 name: $"Default: {family}",
                 predicate: new RulePredicate(ApplicationFamily: family),
-                activityTypeLabelId: EnsureActivityTypeLabel(activityType),
-                mode: "future_only",
+                targetLabelId: EnsureActivityTypeLabel(activityType),
+                scope: "future_only",
                 priority: DefaultPriority,
                 enabled: true);
             seeded++;
@@ -81,8 +81,8 @@ public static class DefaultRuleSeeder
             rules.CreateRule(
                 name: $"Default: {domain}",
                 predicate: new RulePredicate(DomainPattern: domain),
-                activityTypeLabelId: EnsureActivityTypeLabel(activityType),
-                mode: "future_only",
+                targetLabelId: EnsureActivityTypeLabel(activityType),
+                scope: "future_only",
                 priority: DefaultPriority,
                 enabled: true);
             seeded++;

@@ -2,7 +2,7 @@ namespace IxleVel.LocalStore;
 
 public sealed record Project(
     string ProjectId,
-    string ClientId,
+    string? ClientId,
     string Name,
     string? Code,
     bool IsBillableDefault,

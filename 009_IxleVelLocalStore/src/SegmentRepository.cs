@@ -373,6 +373,7 @@ public sealed class SegmentRepository
             $"DELETE FROM label_assignments WHERE segment_id IN (SELECT segment_id FROM activity_segments WHERE {segmentPredicate});",
             $"DELETE FROM classification_feedback WHERE suggestion_id IN (SELECT suggestion_id FROM classification_suggestions WHERE segment_id IN (SELECT segment_id FROM activity_segments WHERE {segmentPredicate}));",
             $"DELETE FROM classification_suggestions WHERE segment_id IN (SELECT segment_id FROM activity_segments WHERE {segmentPredicate});",
+            $"DELETE FROM upload_queue WHERE segment_id IN (SELECT segment_id FROM activity_segments WHERE {segmentPredicate});",
         ];
         foreach (var sql in deletes)
         {

@@ -4,7 +4,7 @@ namespace IxleVel.LocalStore;
 // files that import both.
 public sealed record TaskItem(
     string TaskId,
-    string ProjectId,
+    string? ProjectId,
     string Name,
     string? ExternalRef,
     bool IsActive,
