@@ -87,11 +87,11 @@ WebApplication app = builder.Build();
 
 // Seed activity-type labels. Once, at start.
 app.Services.GetRequiredService<LabelCatalogRepository>().SeedActivityTypeLabels();
-// Seed the entitled packs. Once, at start.
-app.Services.GetRequiredService<PackService>().SeedEntitledPacks();
-// Seed the default rules.
+// Seed the default rules, before any pack rule: they are seeded only into an empty rule set.
 DefaultRuleSeeder.SeedDefaults(app.Services.GetRequiredService<LabelCatalogRepository>(),
                                app.Services.GetRequiredService<RuleRepository>());
+// Seed the entitled packs. Once, at start.
+app.Services.GetRequiredService<PackService>().SeedEntitledPacks();
 
 // Reject connections that come from another Windows session, before anything else.
 app.Use(async (HttpContext ctx, RequestDelegate next) =>

@@ -75,9 +75,9 @@ public sealed class BillableTimeService
                     Start: segment.StartedAt.ToLocalTime(),
                     End: segment.EndedAt.ToLocalTime(),
                     ActiveSeconds: segment.ActiveSeconds,
-                    MatterText: ResolveMatter(segment, effective),
-                    Activity: ResolveActivity(segment, effective, ruleSet),
-                    ConfidenceSource: segment.Context?.ApplicationFamily ?? "unknown");
+                    MatterId: ResolveMatter(segment, effective),
+                    ActivityType: ResolveActivity(segment, effective, ruleSet),
+                    AppFamily: segment.Context?.ApplicationFamily ?? "unknown");
             })
             .Concat(manual)
             .OrderBy(i => i.Start)

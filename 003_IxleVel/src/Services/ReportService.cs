@@ -40,12 +40,15 @@ public sealed class ReportService
 
     public IReadOnlyList<ReportItem> GetItems(DateOnly from, DateOnly to)
     {
-        // Client names by client id, so a task's owning client can name the client when no client
+        // Client names by client id, so a project's owning client can name the client when no client
         // label is assigned directly.
-        var labelNamesByClientId = _catalog.GetLabels(kind: LabelKind.Client, activeOnly: true)
+        var labelNamesByClientId = _catalog.GetLabels(kind: LabelKind.Client, includeInactive: false)
             .Where(l => l.ClientId is not null)
             .GroupBy(l => l.ClientId!)
             .ToDictionary(g => g.Key, g => g.First().Name);
+        var clientIdByProjectId = _catalog.GetProjects(includeInactive: true)
+            .Where(p => p.ClientId is not null)
+            .ToDictionary(p => p.ProjectId, p => p.ClientId!);
 
         var items = new List<ReportItem>();
         for (var day = from; day <= to; day = day.AddDays(1))
@@ -62,16 +65,17 @@ public sealed class ReportService
                     ? eff
                     : (IReadOnlyList<EffectiveAssignment>)Array.Empty<EffectiveAssignment>();
 
-                var task = chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Task)?.Label;
+                var project = chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Project)?.Label;
                 var client = chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Client)?.Label.Name
-                             ?? (task?.ClientId is { } tc && labelNamesByClientId.TryGetValue(tc, out var n) ? n : null);
+                             ?? (project?.ProjectId is { } pid && clientIdByProjectId.TryGetValue(pid, out var tc)
+                                 && labelNamesByClientId.TryGetValue(tc, out var n) ? n : null);
 
                 items.Add(new ReportItem(
-                    Date: day,
+                    Day: day,
                     Seconds: segment.ActiveSeconds,
                     Client: client,
-                    Task: task?.Name,
-                    Billable: chain.FirstOrDefault(e => e.Label.Kind == LabelKind.BillableStatus)?.Label.Name,
+                    Project: project?.Name,
+                    Activity: chain.FirstOrDefault(e => e.Label.Kind == LabelKind.ActivityType)?.Label.Name,
                     Source: "desktop"));
             }
 

@@ -543,7 +543,7 @@ public class Home : ComponentBase, IDisposable
                 break;
 
             case "rule":
-                var (_, retroactive) = Labelling.CreateRule($"Auto: {_modalPattern}", new RulePredicate(TitlePattern: _modalPattern), _modalLabelId);
+                var (_, retroactive) = Labelling.CreateRule($"Auto: {_modalPattern}", new RulePredicate(TitlePattern: _modalPattern), _modalLabelId, applyToHistory: true);
                 _modalMessage = $"Rule created; {retroactive} historical segment(s) labelled.";
                 break;
         }

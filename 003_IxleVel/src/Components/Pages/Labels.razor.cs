@@ -282,7 +282,7 @@ namespace IxleVel.LocalApi.Components.Pages
 
         private void AddClient()
         {
-            Labelling.Catalog.CreateClient(_newClient.Trim(), existingId: null);
+            Labelling.Catalog.CreateClient(_newClient.Trim(), code: null);
             _newClient = "";
             Load();
         }
@@ -292,8 +292,8 @@ namespace IxleVel.LocalApi.Components.Pages
             Labelling.Catalog.CreateProject(
                 _newProject.Trim(),
                 string.IsNullOrEmpty(_newProjectClientId) ? null : _newProjectClientId,
-                existingId: null,
-                defaultBillable: _newProjectBillable);
+                code: null,
+                isBillableDefault: _newProjectBillable);
             _newProject = "";
             Load();
         }
@@ -303,7 +303,7 @@ namespace IxleVel.LocalApi.Components.Pages
             Labelling.Catalog.CreateTask(
                 _newTask.Trim(),
                 string.IsNullOrEmpty(_newTaskProjectId) ? null : _newTaskProjectId,
-                existingId: null);
+                externalRef: null);
             _newTask = "";
             Load();
         }

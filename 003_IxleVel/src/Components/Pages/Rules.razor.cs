@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace IxleVel.LocalApi.Components.Pages;
 
 [Route("/rules")]
-[RenderModeInteractiveServer]
+[Rules.InteractiveServerRenderMode]
 public class Rules : ComponentBase
 {
     [Inject] private LabellingService Labelling { get; set; } = null!;
@@ -341,5 +341,10 @@ public class Rules : ComponentBase
         if (predicate.UrlPattern is not null) parts.Add($"url {predicate.UrlPattern}");
         if (predicate.ApplicationFamily is not null) parts.Add($"family {predicate.ApplicationFamily}");
         return string.Join(" and ", parts);
+    }
+
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }
 }

@@ -238,8 +238,8 @@ public class Time : ComponentBase
             StartedAt: e.Start.ToString("o"),
             DurationMinutes: (int)Math.Round(e.Hours * 60),
             Description: e.Narrative,
-            TicketId: int.TryParse(e.MatterId, out var tid) ? tid : null,
-            TorranixMatterId: e.MatterId,
+            BmsTicketId: int.TryParse(e.MatterId, out var tid) ? tid : null,
+            Matter: e.MatterId,
             Billable: e.Billable)).ToList();
         var request = new LorraraFeedRequest(settings.Engineer, _date.ToString("yyyy-MM-dd"), "ixlevel", entries);
         var result = await Feed.PushAsync(settings, request);
