@@ -27,7 +27,7 @@ internal static class PackSeeding
         var installed = rules.GetSeededPackRuleNames();
         // Only enabled rules count here, and names compare case-sensitively, so "msp: Halo PSA"
         // does not block "MSP: Halo PSA".
-        var exists = rules.GetRules(includeDisabled: false)
+        var exists = rules.GetRules(enabledOnly: true)
             .Select(r => r.Name).ToHashSet(System.StringComparer.Ordinal);
 
         foreach (var (localName, predicate, activity) in ruleSet)
@@ -47,9 +47,9 @@ internal static class PackSeeding
             rules.CreateRule(
                 name: name,
                 predicate: predicate,
-                activityLabelId: LabelIdFor(catalog, activity),
-                effect: "future_only",
-                priority: priority, supersede: true);
+                targetLabelId: LabelIdFor(catalog, activity),
+                scope: "future_only",
+                priority: priority, enabled: true);
         }
     }
 

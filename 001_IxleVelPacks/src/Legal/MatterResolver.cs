@@ -18,7 +18,7 @@ public sealed class MatterResolver
         @"\b(?:INC|SR|RITM|REQ|CHG|TASK)\d{5,10}\b",
         @"\b[A-Za-z]{2,6}[-/]\d{4}[-/]\d{1,5}\b",
         @"\b\d{4,6}[.\-/]\d{2,5}\b",
-        @"#\d{3,7}",
+        @"#(\d{3,7})",
         @"(?i)\b(?:matter|ticket|ref|case)[ #:]*([A-Za-z0-9.\-/]{3,20})",
     ];
 

@@ -1,0 +1,70 @@
+using IxleVel.Agent.Core.Models;
+using IxleVel.LocalStore;
+using IxleVel.Packs.Legal;
+
+namespace IxleVel.Tests.Packs;
+
+public class PackTests
+{
+    private static readonly DateTimeOffset Nine = new(2025, 1, 6, 9, 0, 0, TimeSpan.Zero);
+
+    private static ReconstructionInput Input(int fromMinute, int toMinute, string matter, string activity) =>
+        new(Guid.NewGuid(), Nine.AddMinutes(fromMinute), Nine.AddMinutes(toMinute),
+            (toMinute - fromMinute) * 60, matter, activity, "word_processor");
+
+    [Fact]
+    public void A_run_merges_into_tenth_hour_units_and_a_gap_is_reported()
+    {
+        var result = BillableTimeReconstructor.Reconstruct(
+        [
+            Input(0, 10, "ABC-2024-0042", "document_drafting"),
+            Input(12, 20, "ABC-2024-0042", "document_drafting"),
+            Input(40, 45, "48213", "legal_research"),
+        ]);
+
+        Assert.Equal([(3, 0.3, 2), (1, 0.1, 1)], result.Entries.Select(e => (e.Units, e.Hours, e.SegmentIds.Count)));
+        var gap = Assert.Single(result.Gaps);
+        Assert.Equal((Nine.AddMinutes(20), 20), (gap.Start, gap.Minutes));
+    }
+
+    [Theory]
+    [InlineData("https://acme.kaseya.com/bms/servicedesk/tickets/48213", "Notes", null, "48213")]
+    [InlineData(null, "Budget 2024-05 - Ticket #48213 - Chrome", "INC0012345", "48213")]
+    [InlineData(null, "Document1 - Word", "ABC-2024-0042 Lease.docx", "ABC-2024-0042")]
+    [InlineData(null, "Inbox - Outlook", null, null)]
+    public void The_matter_comes_from_the_url_then_the_title_then_the_resource(
+        string? url, string title, string? resource, string? matter)
+    {
+        var segment = new ActivitySegment
+        {
+            Context = new ForegroundContext
+            {
+                ProcessName = "chrome", NormalisedUrl = url, WindowTitle = title, ResourceName = resource,
+            },
+        };
+
+        Assert.Equal(matter, new MatterResolver().Resolve(segment));
+    }
+
+    [Fact]
+    public void A_packs_rules_are_seeded_once_even_after_one_is_deleted()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "ixlevel-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var db = new LocalDatabase(Path.Combine(folder, "ixlevel.db"));
+            var catalog = new LabelCatalogRepository(db);
+            var rules = new RuleRepository(db);
+
+            new LegalPack().Seed(catalog, rules);
+            rules.DeleteRule(rules.GetRules()[0].RuleId);
+            new LegalPack().Seed(catalog, rules);
+
+            Assert.Equal(11, rules.GetRules(enabledOnly: true).Count(r => r.Name.StartsWith("Legal: ")));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
