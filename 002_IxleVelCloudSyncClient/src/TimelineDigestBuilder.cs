@@ -38,7 +38,7 @@ public static class TimelineDigestBuilder
     /// <param name="day">The local calendar day being reported.</param>
     /// <param name="generatedAt">When the digest was produced.</param>
     /// <param name="segments">The finalised desktop segments for that day.</param>
-    /// <param name="assignments">Effective labels, keyed by segment id, from <see cref="LabelCatalogRepository.MapEffectiveLabels"/>.</param>
+    /// <param name="assignments">Effective labels, keyed by segment id, from <see cref="LabelAssignmentRepository.GetAssignmentsForSegments"/>.</param>
     /// <param name="manualEntries">Time entered by hand that day, including edges resolved from the vault.</param>
     /// <param name="includeTitles">Whether window titles may be reported — the <c>title_reporting</c> privacy control.</param>
     public static TimelineDigest Build(
@@ -137,8 +137,8 @@ public static class TimelineDigestBuilder
                 .Select(l => l.Name)
                 .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
                 .ToList(),
-            Clients = clients.Select(c => new CatalogueClient { Id = c.ClientId, Name = c.Name, Code = c.Code }).ToList(),
-            Projects = projects.Select(p => new CatalogueProject
+            Clients = clients.Select(c => new SharedContracts.CatalogueClient { Id = c.ClientId, Name = c.Name, Code = c.Code }).ToList(),
+            Projects = projects.Select(p => new SharedContracts.CatalogueProject
             {
                 Id = p.ProjectId,
                 ClientId = p.ClientId,
@@ -146,7 +146,7 @@ public static class TimelineDigestBuilder
                 Code = p.Code,
                 Billable = p.IsBillableDefault,
             }).ToList(),
-            Tasks = tasks.Select(t => new CatalogueTask { Id = t.TaskId, ProjectId = t.ProjectId, Name = t.Name }).ToList(),
+            Tasks = tasks.Select(t => new SharedContracts.CatalogueTask { Id = t.TaskId, ProjectId = t.ProjectId, Name = t.Name }).ToList(),
         };
 
     /// <summary>
