@@ -126,7 +126,7 @@ if (LocalAccessKey.Required)
                 Path = "/",
                 IsEssential = true
             });
-            ctx.Response.Redirect(ctx.Request.PathBase + ctx.Request.Path);
+            ctx.Response.Redirect(ctx.Request.PathBase + ctx.Request.Path + QueryString.Create(ctx.Request.Query.Where(q => q.Key != "key")));
             return;
         }
         ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
