@@ -34,7 +34,8 @@ public sealed class DashboardHost : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        Directory.Delete(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, recursive: true);
+        string root = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
+        if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
     }
 
     public string Key { get; }
