@@ -1,0 +1,46 @@
+// Stands in for the IxleVel cloud: the identity service (enrolment, device tokens, licences), ingestion
+// (envelope batches, the signed shared model), the companion relay and the vault, on one loopback port.
+// Start:
+//   dotnet run --project stubs/cloud -- --port 5080 --enrolment-code 123-456
+// then enter http://127.0.0.1:5080 as the Server URL on the Cloud page.
+
+using System.Net;
+using IxleVel.CloudStandIn;
+
+WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+int port = builder.Configuration.GetValue<int?>("port") ?? throw new ArgumentException("--port is required");
+string enrolmentCode = builder.Configuration["enrolment-code"] ?? throw new ArgumentException("--enrolment-code is required");
+builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
+
+WebApplication app = builder.Build();
+CloudState cloud = new(enrolmentCode);
+
+// --- Identity ---
+
+app.MapPost("/v1/devices/enrol", (EnrolRequest body) =>
+    cloud.Enrol(body.EnrolmentCode, body.DeviceName, body.DeviceCohort) is { } enrolled
+        ? Results.Ok(new { tenantId = enrolled.TenantId, deviceId = enrolled.DeviceId, deviceSecret = enrolled.Secret })
+        : Results.Problem(title: "Unknown enrolment code.", statusCode: StatusCodes.Status403Forbidden));
+
+app.MapPost("/v1/devices/token", (TokenRequest body) =>
+    cloud.IssueToken(body.DeviceId, body.DeviceSecret) is { } token
+        ? Results.Ok(new { accessToken = token, expiresInSeconds = (int)CloudState.TokenLifetime.TotalSeconds })
+        : Results.Unauthorized());
+
+// Every later call carries a bearer token this stand-in issued.
+app.Use(async (HttpContext ctx, RequestDelegate next) =>
+{
+    if (ctx.Request.Path.StartsWithSegments("/v1/devices")) { await next(ctx); return; }
+    if (cloud.Authenticate(ctx.Request) is not { } caller)
+    {
+        ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        return;
+    }
+    ctx.Items[typeof(Caller)] = caller;
+    await next(ctx);
+});
+
+app.Run();
+
+internal sealed record EnrolRequest(string? EnrolmentCode, string? DeviceName, string? DeviceCohort);
+internal sealed record TokenRequest(Guid DeviceId, string? DeviceSecret);
