@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace IxleVel.Tests;
+
+/// <summary>A stand-in from stubs/ run as its own process on a free loopback port (<c>--port</c>), killed on dispose.</summary>
+public sealed class StandIn : IDisposable
+{
+    private readonly Process _process;
+
+    /// <param name="folder">The folder under stubs/, e.g. "cloud".</param>
+    /// <param name="assembly">The stand-in's assembly name, e.g. "IxleVel.CloudStandIn".</param>
+    /// <param name="args">Its command line after the port.</param>
+    public StandIn(string folder, string assembly, params string[] args)
+    {
+        using (TcpListener probe = new(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        }
+        Url = "http://127.0.0.1:" + Port;
+
+        // The stand-in's build output beside this one's: <root>/stubs/<folder>/bin/<configuration>/<framework>.
+        DirectoryInfo bin = new(AppContext.BaseDirectory);
+        string dll = Path.GetFullPath(Path.Combine(bin.FullName, "../../../../../stubs", folder, "bin",
+            bin.Parent!.Name, bin.Name, assembly + ".dll"));
+        ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            ArgumentList = { dll, "--port", Port.ToString() },
+            WorkingDirectory = Path.GetDirectoryName(dll)!,
+        };
+        foreach (string arg in args) info.ArgumentList.Add(arg);
+        _process = Process.Start(info)!;
+
+        for (int i = 0; i < 150; i++)
+        {
+            try
+            {
+                using TcpClient client = new();
+                client.Connect(IPAddress.Loopback, Port);
+                return;
+            }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        Dispose();
+        throw new TimeoutException($"stubs/{folder} did not listen on {Url}");
+    }
+
+    public int Port { get; }
+    public string Url { get; }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
