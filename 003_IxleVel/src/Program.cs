@@ -64,8 +64,11 @@ builder.Services.AddSingleton(_ => new LorraraSettingsStore(product.DataRoot));
 builder.Services.AddHttpClient<LorraraFeedClient>();
 builder.Services.AddSingleton<LorraraCatalogueService>();
 builder.Services.AddSingleton(_ => new GraphConfigStore(product.DataRoot));
-builder.Services.AddSingleton<GraphAuthService>();
-builder.Services.AddSingleton<GraphMailClient>();
+// The Microsoft sign-in and Graph hosts, unless these point them elsewhere (e.g. stand-ins on this machine).
+string? microsoftLoginUrl = builder.Configuration.GetValue<string>("IxleVel:MicrosoftLoginUrl");
+string? microsoftGraphUrl = builder.Configuration.GetValue<string>("IxleVel:MicrosoftGraphUrl");
+builder.Services.AddSingleton(sp => new GraphAuthService(sp.GetRequiredService<GraphConfigStore>(), loginUrl: microsoftLoginUrl));
+builder.Services.AddSingleton(sp => new GraphMailClient(sp.GetRequiredService<GraphAuthService>(), sp.GetRequiredService<HttpClient>(), microsoftGraphUrl));
 builder.Services.AddSingleton<GraphSyncService>();
 // Cloud sync: shared models.
 builder.Services.AddSingleton<CloudSyncRepository>();

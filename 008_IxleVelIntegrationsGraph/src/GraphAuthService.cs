@@ -12,16 +12,21 @@ public sealed class GraphAuthService
     /// <summary>The ONLY delegated scopes this service ever requests.</summary>
     public static readonly string[] Scopes = ["Mail.ReadBasic", "Calendars.Read"];
 
+    private const string LoginHost = "https://login.microsoftonline.com";
+
     private readonly GraphConfigStore _configStore;
     private readonly string _cachePath;
+    private readonly string? _loginUrl;
     private readonly object _appLock = new();
     private IPublicClientApplication? _app;
     private string? _appKey;
 
-    public GraphAuthService(GraphConfigStore configStore, string? cachePath = null)
+    /// <param name="loginUrl">Where the sign-in requests go instead of the Microsoft sign-in host, e.g. a sign-in service on this machine; null for the Microsoft host.</param>
+    public GraphAuthService(GraphConfigStore configStore, string? cachePath = null, string? loginUrl = null)
     {
         _configStore = configStore;
         _cachePath = cachePath ?? Path.Combine(configStore.DataRoot, "graph-token.bin");
+        _loginUrl = loginUrl;
     }
 
     public bool IsConnected => AccountUpn is not null;
@@ -135,10 +140,13 @@ public sealed class GraphAuthService
             var key = config.ClientId + "|" + config.TenantId;
             if (_app is null || _appKey != key)
             {
-                _app = PublicClientApplicationBuilder
+                var builder = PublicClientApplicationBuilder
                     .Create(config.ClientId)
-                    .WithAuthority($"https://login.microsoftonline.com/{config.TenantId}", true)
-                    .Build();
+                    .WithAuthority($"{LoginHost}/{config.TenantId}", true);
+                // MSAL takes only an https authority, so another sign-in service is reached by sending the requests there.
+                if (_loginUrl is not null)
+                    builder = builder.WithHttpClientFactory(new HostRedirect(LoginHost, _loginUrl));
+                _app = builder.Build();
                 _appKey = key;
                 AttachProtectedCache(_app.UserTokenCache);
             }
@@ -155,7 +163,11 @@ public sealed class GraphAuthService
         cache.SetBeforeAccess(args =>
         {
             if (!File.Exists(_cachePath))
+            {
+                // Signed out, here or by another process sharing the file (the agent): nothing is cached.
+                args.TokenCache.DeserializeMsalV3(null, shouldClearExistingCache: true);
                 return;
+            }
             try
             {
                 args.TokenCache.DeserializeMsalV3(Dpapi.Unprotect(File.ReadAllBytes(_cachePath)));

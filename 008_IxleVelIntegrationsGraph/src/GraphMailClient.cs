@@ -7,14 +7,16 @@ namespace IxleVel.Integrations.Graph;
 /// <summary>Thin Microsoft Graph client — two read-only GETs, no write methods at all.</summary>
 public sealed class GraphMailClient
 {
-    private const string BaseUrl = "https://graph.microsoft.com/v1.0";
+    private readonly string _baseUrl;
     private readonly GraphAuthService _auth;
     private readonly HttpClient _http;
 
-    public GraphMailClient(GraphAuthService auth, HttpClient? http = null)
+    /// <param name="graphUrl">Where Graph is reached instead of the Microsoft Graph host, e.g. a service on this machine; null for the Microsoft host.</param>
+    public GraphMailClient(GraphAuthService auth, HttpClient? http = null, string? graphUrl = null)
     {
         _auth = auth;
         _http = http ?? new HttpClient();
+        _baseUrl = (graphUrl ?? "https://graph.microsoft.com").TrimEnd('/') + "/v1.0";
     }
 
     /// <summary>Recent sent messages from the owner's own mailbox — subject and recipient domains, never the body.</summary>
@@ -23,7 +25,7 @@ public sealed class GraphMailClient
         CancellationToken cancellationToken = default)
     {
         var filter = $"sentDateTime ge {since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}";
-        var url = $"{BaseUrl}/me/mailFolders/SentItems/messages" +
+        var url = $"{_baseUrl}/me/mailFolders/SentItems/messages" +
                   $"?$select=sentDateTime,subject,toRecipients,ccRecipients&$top=50&$filter={Uri.EscapeDataString(filter)}";
         return ParseSentMessages(await GetAsync(url, cancellationToken).ConfigureAwait(false), _auth.OwnDomain);
     }
@@ -37,7 +39,7 @@ public sealed class GraphMailClient
         DateTimeOffset to,
         CancellationToken cancellationToken = default)
     {
-        var url = $"{BaseUrl}/me/calendarView" +
+        var url = $"{_baseUrl}/me/calendarView" +
                   $"?startDateTime={Uri.EscapeDataString(from.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))}" +
                   $"&endDateTime={Uri.EscapeDataString(to.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))}" +
                   "&$select=subject,start,end,organizer,attendees,isOnlineMeeting&$top=50";

@@ -16,7 +16,7 @@ public sealed class AgentControl
     private readonly AuditRepository _audit;
     private string _state = "running";
     private DateTimeOffset? _pausedUntil;
-    private bool _graphAutoSync;
+    private DateTimeOffset? _graphAutoSyncSince;
     private bool _addressBarFallback;
     private int _browserEvents;
     private DateTimeOffset? _lastBrowserEventAt;
@@ -40,14 +40,20 @@ public sealed class AgentControl
         }
     }
 
-    public AgentStatus Status()
+    /// <summary>When automatic Graph sync was switched on; null while it is off.</summary>
+    public DateTimeOffset? GraphAutoSyncSince
+    {
+        get { lock (_gate) return _graphAutoSyncSince; }
+    }
+
+    public AgentStatus Status(IReadOnlyList<ScheduledSync> scheduledSyncs)
     {
         lock (_gate)
         {
-            // The stand-in reads no address bar and runs no background sync.
+            // The stand-in reads no address bar.
             return new AgentStatus(State, _pausedUntil, _browserEvents, _lastBrowserEventAt,
                 new AddressBarStatus(_addressBarFallback, _addressBarFallback ? "no address read (stand-in)" : null, 0),
-                _graphAutoSync, []);
+                _graphAutoSyncSince is not null, scheduledSyncs);
         }
     }
 
@@ -62,7 +68,7 @@ public sealed class AgentControl
     {
         lock (_gate)
         {
-            _graphAutoSync = enabled;
+            _graphAutoSyncSince = !enabled ? null : _graphAutoSyncSince ?? DateTimeOffset.UtcNow;
             _audit.AppendEvent("graph_auto_sync", JsonSerializer.Serialize(new { enabled }));
         }
     }
@@ -105,6 +111,8 @@ public sealed record AgentStatus(
     DateTimeOffset? LastBrowserEventAt,
     AddressBarStatus AddressBarFallback,
     bool GraphAutoSync,
-    IReadOnlyList<object> ScheduledSyncs);
+    IReadOnlyList<ScheduledSync> ScheduledSyncs);
 
 public sealed record AddressBarStatus(bool Enabled, string? LastResult, int Reads);
+
+public sealed record ScheduledSync(string Name, string Cadence, DateTimeOffset? LastRunAt, string? LastResult, DateTimeOffset NextDueAt);

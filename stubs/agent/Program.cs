@@ -9,6 +9,7 @@ using IxleVel.Agent.Core.Licensing;
 using IxleVel.Agent.Core.LocalSession;
 using IxleVel.AgentStandIn;
 using IxleVel.Cloud.SyncClient;
+using IxleVel.Integrations.Graph;
 using IxleVel.LocalStore;
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
@@ -32,8 +33,13 @@ AgentControl control = new(audit);
 CloudSyncCoordinator cloud = new(new CloudSyncRepository(db),
     new CloudApiClient(new HttpClient() { Timeout = TimeSpan.FromSeconds(30) }),
     new SharedModelStore(product.DataRoot));
-ActivityRecorder recorder = new(builder.Configuration["activity"], new SegmentRepository(db), audit,
+SegmentRepository segments = new(db);
+ActivityRecorder recorder = new(builder.Configuration["activity"], segments, audit,
     new LicenceService(product.DataRoot), cloud, control, app.Logger);
+// The Microsoft 365 sync as the dashboard builds it, with the same settings for the Microsoft hosts.
+GraphAuthService graphAuth = new(new GraphConfigStore(product.DataRoot), loginUrl: builder.Configuration["IxleVel:MicrosoftLoginUrl"]);
+GraphSchedule graphSchedule = new(control, new GraphSyncService(graphAuth,
+    new GraphMailClient(graphAuth, new HttpClient(), builder.Configuration["IxleVel:MicrosoftGraphUrl"]), segments), app.Logger);
 
 // A control request carries the control header and, where one is required, the access key.
 string? accessKey = LocalAccessKey.Required ? LocalAccessKey.GetOrCreate(product.DataRoot) : null;
@@ -48,7 +54,7 @@ app.Use(async (HttpContext ctx, RequestDelegate next) =>
     await next(ctx);
 });
 
-app.MapGet("/control/status", () => control.Status());
+app.MapGet("/control/status", () => control.Status(graphSchedule.Report()));
 app.MapPost("/control/pause", (int? minutes) => control.Pause(minutes));
 app.MapPost("/control/resume", () => control.Resume());
 app.MapPost("/control/private", () => control.Private());
@@ -61,5 +67,6 @@ app.Lifetime.ApplicationStopping.Register(() => endpoints.Withdraw("agent"));
 // What has already ended is in the store before the agent is published; the rest as it ends.
 recorder.RecordDue();
 _ = recorder.RunAsync(app.Lifetime.ApplicationStopping);
+_ = graphSchedule.RunAsync(app.Lifetime.ApplicationStopping);
 
 app.Run();

@@ -12,7 +12,10 @@ public sealed class StandIn : IDisposable
     /// <param name="folder">The folder under stubs/, e.g. "cloud".</param>
     /// <param name="assembly">The stand-in's assembly name, e.g. "IxleVel.CloudStandIn".</param>
     /// <param name="args">Its command line after the port.</param>
-    public StandIn(string folder, string assembly, params string[] args)
+    public StandIn(string folder, string assembly, params string[] args) : this(folder, assembly, new Dictionary<string, string>(), args) { }
+
+    /// <param name="environment">Variables set for its process, e.g. XDG_DATA_HOME for a data root of its own.</param>
+    public StandIn(string folder, string assembly, IReadOnlyDictionary<string, string> environment, params string[] args)
     {
         using (TcpListener probe = new(IPAddress.Loopback, 0))
         {
@@ -31,6 +34,7 @@ public sealed class StandIn : IDisposable
             WorkingDirectory = Path.GetDirectoryName(dll)!,
         };
         foreach (string arg in args) info.ArgumentList.Add(arg);
+        foreach (var (name, value) in environment) info.Environment[name] = value;
         _process = Process.Start(info)!;
 
         for (int i = 0; i < 150; i++)
