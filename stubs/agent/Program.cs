@@ -1,6 +1,7 @@
 // Stands in for the capture agent (the Windows tray / macOS menu-bar program): it serves the agent's
 // local control endpoint to the dashboard and records the foreground periods of a JSON file into the
-// store, as the agent records what it captures. Start:
+// store, as the agent records what it captures; with automatic sync on, it runs the Microsoft 365 sync of
+// today (IxleVel__MicrosoftLoginUrl / IxleVel__MicrosoftGraphUrl as for the dashboard). Start:
 //   dotnet run --project stubs/agent -- --port 5190 --activity stubs/agent/sample-activity.json
 
 using System.Net;
