@@ -32,10 +32,10 @@ public static class CatalogueSync
         foreach (var client in clients)
         {
             if (string.IsNullOrWhiteSpace(client.Name)) continue;
-            var existing = clientIndex.FirstOrDefault(c => c.Code is not null && Ci.Equals(c.Code, client.Id))
+            var existing = clientIndex.FirstOrDefault(c => !string.IsNullOrEmpty(c.Code) && Ci.Equals(c.Code, client.Code))
                 ?? clientIndex.FirstOrDefault(c => Ci.Equals(c.Name, client.Name));
             if (existing is not null) { clientIds[client.Id] = existing.ClientId; unchanged++; continue; }
-            var created = catalog.CreateClient(client.Name, client.Id);
+            var created = catalog.CreateClient(client.Name, client.Code);
             clientIndex.Add(created);
             clientIds[client.Id] = created.ClientId;
             clientsAdded++;
@@ -46,10 +46,10 @@ public static class CatalogueSync
         {
             if (string.IsNullOrWhiteSpace(project.Name)) continue;
             var mappedClient = project.ClientId is not null && clientIds.TryGetValue(project.ClientId, out var cid) ? cid : null;
-            var existing = projectIndex.FirstOrDefault(p => p.Code is not null && Ci.Equals(p.Code, project.Id))
+            var existing = projectIndex.FirstOrDefault(p => !string.IsNullOrEmpty(p.Code) && Ci.Equals(p.Code, project.Code))
                 ?? projectIndex.FirstOrDefault(p => Ci.Equals(p.Name, project.Name) && p.ClientId == mappedClient);
             if (existing is not null) { projectIds[project.Id] = existing.ProjectId; unchanged++; continue; }
-            var created = catalog.CreateProject(project.Name, mappedClient, project.Id, project.Billable);
+            var created = catalog.CreateProject(project.Name, mappedClient, project.Code, project.Billable);
             projectIndex.Add(created);
             projectIds[project.Id] = created.ProjectId;
             projectsAdded++;

@@ -88,7 +88,7 @@ public sealed class BillableTimeService
 
     /// <summary>
     /// A segment's billing activity is a manual Activity label if one was assigned,
-    /// else the label targeted by the matching enabled rule, else its application family.
+    /// else the activity label targeted by the matching enabled rule, else its application family.
     /// </summary>
     private string ResolveActivity(
         ActivitySegment segment,
@@ -102,7 +102,7 @@ public sealed class BillableTimeService
         if (match is not null)
         {
             var label = _catalog.GetLabel(match.TargetLabelId);
-            if (label is not null) return label.Name;
+            if (label?.Kind == LabelKind.ActivityType) return label.Name;
         }
 
         return segment.Context?.ApplicationFamily ?? "unknown";
