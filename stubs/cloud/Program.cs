@@ -2,18 +2,23 @@
 // (envelope batches, the signed shared model), the companion relay and the vault, on one loopback port.
 // Start:
 //   dotnet run --project stubs/cloud -- --port 5080 --enrolment-code 123-456
+// (--signing-key names another model-signing key than the model-signing-key.pem beside it)
 // then enter http://127.0.0.1:5080 as the Server URL on the Cloud page.
 
 using System.Net;
+using System.Security.Cryptography;
 using IxleVel.CloudStandIn;
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
 int port = builder.Configuration.GetValue<int?>("port") ?? throw new ArgumentException("--port is required");
 string enrolmentCode = builder.Configuration["enrolment-code"] ?? throw new ArgumentException("--enrolment-code is required");
+string signingKeyPath = builder.Configuration["signing-key"] ?? Path.Combine(AppContext.BaseDirectory, "model-signing-key.pem");
 builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
 
 WebApplication app = builder.Build();
 CloudState cloud = new(enrolmentCode);
+using ECDsa signingKey = ECDsa.Create();
+signingKey.ImportFromPem(File.ReadAllText(signingKeyPath));
 
 // --- Identity ---
 
@@ -39,6 +44,9 @@ app.Use(async (HttpContext ctx, RequestDelegate next) =>
     ctx.Items[typeof(Caller)] = caller;
     await next(ctx);
 });
+
+app.MapIngestion(new IngestionState(signingKey));
+app.MapRelay(cloud, new RelayState());
 
 app.Run();
 
