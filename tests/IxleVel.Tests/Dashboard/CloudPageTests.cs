@@ -66,6 +66,7 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
     [Fact]
     public void Connect_upload_refresh_the_licence_and_take_only_a_signed_shared_model()
     {
+        Assert.Contains("Enrolment failed — check the code and URL.", Connect("http://127.0.0.1:1", Code).Markup);
         var refused = Connect(_cloud.Url, "000-000");
         Assert.Contains("Enrolment failed — check the code and URL.", refused.Markup);
         Assert.False(host.Get<CloudSyncRepository>().GetSettings().IsEnrolled);
