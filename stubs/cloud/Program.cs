@@ -2,12 +2,15 @@
 // (envelope batches, the signed shared model), the companion relay and the vault, on one loopback port.
 // Start:
 //   dotnet run --project stubs/cloud -- --port 5080 --enrolment-code 123-456
-// (--signing-key names another model-signing key than the model-signing-key.pem beside it)
+// (--signing-key names another model-signing key than the model-signing-key.pem beside it; --training a JSON
+// list of labelled envelopes other customers uploaded, e.g. stubs/cloud/sample-training.json)
 // then enter http://127.0.0.1:5080 as the Server URL on the Cloud page.
 
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.Json;
 using IxleVel.CloudStandIn;
+using IxleVel.SharedContracts;
 
 WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
 int port = builder.Configuration.GetValue<int?>("port") ?? throw new ArgumentException("--port is required");
@@ -45,7 +48,11 @@ app.Use(async (HttpContext ctx, RequestDelegate next) =>
     await next(ctx);
 });
 
-app.MapIngestion(new IngestionState(signingKey));
+IngestionState ingestion = new(signingKey);
+// Other customers' labelled uploads, which the shared model learns from beside this tenant's.
+if (builder.Configuration["training"] is { } training)
+    ingestion.Store(Guid.NewGuid(), Guid.NewGuid(), JsonSerializer.Deserialize<List<CloudEnvelope>>(File.ReadAllText(training))!);
+app.MapIngestion(ingestion);
 app.MapRelay(cloud, new RelayState());
 
 app.Run();
