@@ -40,6 +40,7 @@ app.Use(async (HttpContext ctx, RequestDelegate next) =>
     await next(ctx);
 });
 
+app.MapVault(cloud);
 app.Run();
 
 internal sealed record EnrolRequest(string? EnrolmentCode, string? DeviceName, string? DeviceCohort);
