@@ -79,6 +79,7 @@ builder.Services.AddSingleton<ICompanionRelay>(sp => sp.GetRequiredService<Cloud
 builder.Services.AddSingleton<CompanionSyncService>();
 builder.Services.AddSingleton<VaultRepository>();
 builder.Services.AddSingleton<IVaultApi>(sp => sp.GetRequiredService<CloudApiClient>());
+builder.Services.AddSingleton<VaultSyncService>();
 // Interactive server render mode.
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
