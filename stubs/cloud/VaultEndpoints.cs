@@ -2,7 +2,6 @@
 // links (appended only on top of the current head), the epoch key wraps, the sealed records (each write
 // under a new, larger sequence number), the link requests (until they expire) and the recovery entry.
 // It stores what it is given and reads none of it: the devices seal and verify. Held in memory while it runs.
-// --link-request-seconds sets how long a link request stays (default one hour).
 
 using IxleVel.SharedContracts;
 
@@ -12,7 +11,7 @@ public static class VaultEndpoints
 {
     public static void MapVault(this WebApplication app, CloudState cloud)
     {
-        VaultStore store = new(TimeSpan.FromSeconds(app.Configuration.GetValue<int?>("link-request-seconds") ?? 3600));
+        VaultStore store = new(TimeSpan.FromHours(1));
         static Caller Caller(HttpContext ctx) => (Caller)ctx.Items[typeof(Caller)]!;
         static IResult Problem(int status, string detail) => Results.Problem(detail: detail, statusCode: status);
 

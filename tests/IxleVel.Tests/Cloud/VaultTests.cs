@@ -1,13 +1,20 @@
 using System.Text.Json;
+using Bunit;
 using IxleVel.Agent.Core.Models;
 using IxleVel.Cloud.SyncClient;
+using IxleVel.LocalApi.Components.Pages;
 using IxleVel.LocalApi.Services;
 using IxleVel.LocalStore;
 using IxleVel.SharedContracts;
+using IxleVel.Tests.Dashboard;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace IxleVel.Tests.Cloud;
 
-/// <summary>The vault between two computers (two stores, each with its own services) through the cloud stand-in.</summary>
+/// <summary>The vault between two computers (two stores, each with its own services) through the cloud stand-in.
+/// In the dashboard's collection: the secrets key in the shared data root lives until its host is disposed.</summary>
+[Collection("dashboard")]
 public sealed class VaultTests : IDisposable
 {
     private const string EnrolmentCode = "vault-123";
@@ -25,6 +32,7 @@ public sealed class VaultTests : IDisposable
         private readonly string _url;
         private readonly CloudApiClient _api = new(new HttpClient());
         private readonly CloudSyncCoordinator _coordinator;
+        private BunitContext? _browser;
 
         public Computer(string root, string name, string url)
         {
@@ -63,9 +71,20 @@ public sealed class VaultTests : IDisposable
             return segment.SegmentId;
         }
 
-        public async Task SyncAsync() => Assert.Null((await Service.SyncAsync()).Error);
+        /// <summary>This computer's Devices page, rendered afresh.</summary>
+        public IRenderedComponent<Devices> Devices()
+        {
+            _browser?.Dispose();
+            _browser = new BunitContext();
+            _browser.Services.AddSingleton(Service);
+            return _browser.Render<Devices>();
+        }
 
-        public void Dispose() => Database.Dispose();
+        public void Dispose()
+        {
+            _browser?.Dispose();
+            Database.Dispose();
+        }
     }
 
     private async Task<Computer> EnrolledAsync(string name)
@@ -76,56 +95,65 @@ public sealed class VaultTests : IDisposable
     }
 
     [Fact]
-    public async Task A_linked_computer_reads_the_others_hours_a_removed_one_reads_nothing_new_and_the_recovery_key_brings_it_back()
+    public async Task On_the_Devices_page_a_linked_computer_shows_the_others_hours_a_removed_one_reads_nothing_new_and_the_recovery_key_brings_it_back()
     {
         using var office = await EnrolledAsync("office");
         using var laptop = await EnrolledAsync("laptop");
         var first = DateTimeOffset.UtcNow.AddHours(-3);
         office.Record(first, "outlook.exe");
+        var officePage = office.Devices();
+        var laptopPage = laptop.Devices();
 
-        var (recoveryKey, created) = await office.Service.CreateVaultAsync("Office PC");
-        Assert.Null(created);
-        var (code, asked) = await laptop.Service.BeginLinkAsync("Laptop");
-        Assert.Null(asked);
-        Assert.Equal(VaultPhase.WaitingForApproval, laptop.Service.GetView().Phase);
-        var (preview, _) = await office.Service.PreviewLinkAsync(code!);
-        Assert.Equal(("Laptop", laptop.Service.GetView().Fingerprint), (preview!.Name, preview.Fingerprint));
-        Assert.Null(await office.Service.ApproveLinkAsync(code!));
+        officePage.Find("input").Change("Office PC");
+        await officePage.PressAsync("Create my vault");
+        string recoveryKey = officePage.Find(".secret-key").TextContent;
+        officePage.Press("I've stored it safely");
+        laptopPage.Find("input").Change("Laptop");
+        await laptopPage.PressAsync("Show a link code");
+        officePage.Find("textarea").Change(laptopPage.Find(".secret-key").TextContent);
+        await officePage.PressAsync("Check code");
+        Assert.Contains(laptopPage.Find(".fingerprint").TextContent, officePage.Find("p .fingerprint").TextContent);
+        await officePage.PressAsync("Approve");
+        await officePage.PressAsync("Sync now");
+        await laptopPage.PressAsync("Check now");
 
-        await office.SyncAsync();
-        await laptop.SyncAsync();
-        Assert.Equal(VaultPhase.Member, laptop.Service.GetView().Phase);
+        Assert.Equal(["Laptopthis computer", "Office PC"], laptopPage.FindAll("table.segments tbody td:first-child").Select(td => td.TextContent));
         var timeline = new TimelineService(laptop.Segments, new CompanionRepository(laptop.Database), laptop.Vault)
             .GetDay(DateOnly.FromDateTime(first.LocalDateTime));
-        Assert.Contains(timeline, s => s.Device == "Office PC");
+        Assert.Equal("Office PC", Assert.Single(timeline, s => s.Device is not null).Device);
 
         // Removed: a new key for the office only; what it writes next the laptop cannot open.
-        Assert.Null(await office.Service.RemoveDeviceAsync(laptop.DeviceId));
+        officePage.Press("Remove…");
+        await officePage.PressAsync("Remove Laptop");
         var later = office.Record(DateTimeOffset.UtcNow.AddHours(-1), "excel.exe");
-        await office.SyncAsync();
-        await laptop.SyncAsync();
-        Assert.Equal(VaultPhase.Removed, laptop.Service.GetView().Phase);
+        await officePage.PressAsync("Sync now");
+        await laptopPage.PressAsync("Sync now");
+        Assert.Contains("This computer was removed from your vault", laptopPage.Markup);
         Assert.False(laptop.Segments.GetSegmentOrigin(later).Exists);
         var keys = JsonSerializer.Deserialize<Dictionary<int, byte[]>>(
             DeviceSecretProtector.UnprotectBytes(laptop.Vault.GetState()!.EpochKeysEnc!)!)!;
+        var snapshot = (await laptop.Api.GetVaultAsync(laptop.Endpoint, default)).Value!;
+        Assert.DoesNotContain(snapshot.Wraps, w => w.Epoch == 2 && w.RecipientDeviceId == laptop.DeviceId);
         var records = (await laptop.Api.ListRecordsAsync(laptop.Endpoint, 0, 100, default)).Value!.Records;
-        var vaultId = Guid.Parse(office.Vault.GetState()!.VaultId!);
         Assert.Contains(records, r => r.Epoch == 2);
         Assert.All(records.Where(r => r.Epoch == 2), r => Assert.DoesNotContain(keys.Values, key => CompanionCrypto.TryOpen(key,
-            Convert.FromBase64String(r.Payload), VaultCrypto.RecordAad(vaultId, r.Epoch, r.AuthorDeviceId, r.Kind, r.RecordId), out _)));
+            Convert.FromBase64String(r.Payload), VaultCrypto.RecordAad(snapshot.VaultId, r.Epoch, r.AuthorDeviceId, r.Kind, r.RecordId), out _)));
 
-        // A new cloud connection and the recovery key bring it back, with what was written meanwhile.
-        laptop.Service.ForgetOnThisComputer(alsoCloud: true);
+        // A new cloud connection (the Cloud page's enrolment) and the recovery key bring it back, with what was written meanwhile.
+        laptopPage.Press("Reconnect and link again");
         await laptop.EnrolAsync();
-        Assert.Null(await laptop.Service.JoinWithRecoveryKeyAsync(recoveryKey!, "Laptop"));
-        await laptop.SyncAsync();
+        laptopPage = laptop.Devices();
+        laptopPage.Find("input[autocomplete=off]").Change(recoveryKey);
+        await laptopPage.PressAsync("Join with recovery key");
         Assert.Equal((true, office.DeviceId), laptop.Segments.GetSegmentOrigin(later));
-        await office.SyncAsync();
-        Assert.Equal(2, office.Service.GetView().Members.Count);
+        await officePage.PressAsync("Sync now");
+        Assert.Equal(2, officePage.FindAll("table.segments tbody tr").Count);
 
-        Assert.Null(await office.Service.DeleteVaultAsync());
-        await laptop.SyncAsync();
-        Assert.Equal(VaultPhase.NoVault, laptop.Service.GetView().Phase);
+        officePage.Press("Delete…");
+        await officePage.PressAsync("Delete the vault");
+        await laptopPage.PressAsync("Sync now");
+        Assert.Contains("Your vault was deleted", laptopPage.Markup);
+        Assert.Contains("Create my vault", laptopPage.Markup);
     }
 
     [Fact]
@@ -151,6 +179,8 @@ public sealed class VaultTests : IDisposable
                 CreatedAt = DateTimeOffset.UtcNow,
             }, default)).Ok);
             Assert.NotNull(await office.Service.ApproveLinkAsync(code!));
+            var unknown = VaultLinkCode.For(Guid.NewGuid(), intruderKeys.PublicKeys(intruder.DeviceId, "Laptop")).Encode();
+            Assert.Contains("expired", (await office.Service.PreviewLinkAsync(unknown)).Error);
 
             // The intruder appends itself to the chain, signed by its own key.
             var snapshot = (await intruder.Api.GetVaultAsync(intruder.Endpoint, default)).Value!;
@@ -164,4 +194,11 @@ public sealed class VaultTests : IDisposable
         Assert.Single(office.Service.GetView().Members);
         Assert.NotNull(await office.Service.ApproveLinkAsync(code!));
     }
+}
+
+internal static class DevicesPage
+{
+    /// <summary>Presses a button and waits for its handler, which talks to the cloud, to finish.</summary>
+    public static Task PressAsync(this IRenderedComponent<Devices> page, string button) =>
+        page.FindAll("button").With(button).ClickAsync(new MouseEventArgs());
 }
