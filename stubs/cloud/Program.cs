@@ -54,6 +54,7 @@ if (builder.Configuration["training"] is { } training)
     ingestion.Store(Guid.NewGuid(), Guid.NewGuid(), JsonSerializer.Deserialize<List<CloudEnvelope>>(File.ReadAllText(training))!);
 app.MapIngestion(ingestion);
 app.MapRelay(cloud, new RelayState());
+app.MapVault(cloud);
 
 app.Run();
 

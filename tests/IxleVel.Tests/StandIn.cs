@@ -33,7 +33,7 @@ public sealed class StandIn : IDisposable
         foreach (string arg in args) info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;
 
-        for (int i = 0; i < 150; i++)
+        for (int i = 0; i < 600; i++)
         {
             try
             {
