@@ -1,8 +1,8 @@
 // Stands in for the Microsoft sign-in service and Microsoft Graph, on one loopback port: the device
 // code flow for one configured user (approved on this stand-in's own page), and that user's sent mail
 // and calendar view from a mailbox file. Start:
-//   dotnet run --project stubs/microsoft -- --port 5191 --user alice@contoso.example --mailbox stubs/microsoft/sample-mailbox.json
-// and the dashboard and the agent with IxleVel__MicrosoftLoginUrl and IxleVel__MicrosoftGraphUrl set to http://127.0.0.1:5191.
+//   dotnet run --project stubs/microsoft -- --port 5192 --user alice@contoso.example --mailbox stubs/microsoft/sample-mailbox.json
+// and the dashboard and the agent with IxleVel__MicrosoftLoginUrl and IxleVel__MicrosoftGraphUrl set to http://127.0.0.1:5192.
 
 using System.Net;
 using System.Text.Encodings.Web;

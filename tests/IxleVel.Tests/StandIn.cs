@@ -37,7 +37,7 @@ public sealed class StandIn : IDisposable
         foreach (var (name, value) in environment) info.Environment[name] = value;
         _process = Process.Start(info)!;
 
-        for (int i = 0; i < 150; i++)
+        for (int i = 0; i < 600; i++)
         {
             try
             {

@@ -16,8 +16,16 @@ namespace IxleVel.Tests.Dashboard;
 internal static class TestDataRoot
 {
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-        Path.Combine(Path.GetTempPath(), "ixlevel-tests-" + Guid.NewGuid().ToString("N")));
+    internal static void Init()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "ixlevel-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        // Removed once every test is done with it (each test class may still hold its key and stores).
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
+        };
+    }
 }
 
 /// <summary>The one dashboard the tests share (Program.cs holds a per-session mutex), on a real socket.</summary>
@@ -29,13 +37,6 @@ public sealed class DashboardHost : WebApplicationFactory<Program>
         StartServer();
         Key = LocalAccessKey.GetOrCreate(new ProductInfo().DataRoot);
         Url = Get<LocalEndpoints>().GetUrl("dashboard")!;
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        base.Dispose(disposing);
-        string root = Environment.GetEnvironmentVariable("XDG_DATA_HOME")!;
-        if (Directory.Exists(root)) Directory.Delete(root, recursive: true);
     }
 
     public string Key { get; }
