@@ -14,7 +14,7 @@ public sealed class CloudState(string enrolmentCode)
 {
     public static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
-    private sealed record Device(Guid TenantId, string Name, string? Cohort, byte[] SecretHash);
+    private sealed record Device(Guid TenantId, byte[] SecretHash);
 
     // One person's codes map to one tenant: this stand-in is started with one code.
     private readonly Guid _tenantId = Guid.NewGuid();
@@ -22,14 +22,14 @@ public sealed class CloudState(string enrolmentCode)
     private readonly ConcurrentDictionary<string, (Caller Caller, DateTimeOffset Expires)> _tokens = new();
 
     /// <summary>Enrols a device when the code is the one this stand-in was started with.</summary>
-    public (Guid TenantId, Guid DeviceId, string Secret)? Enrol(string? code, string? deviceName, string? cohort)
+    public (Guid TenantId, Guid DeviceId, string Secret)? Enrol(string? code)
     {
         if (code is null || !CryptographicOperations.FixedTimeEquals(
                 Encoding.UTF8.GetBytes(code.Trim()), Encoding.UTF8.GetBytes(enrolmentCode)))
             return null;
         Guid deviceId = Guid.NewGuid();
         string secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-        _devices[deviceId] = new Device(_tenantId, deviceName ?? "", cohort, SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
+        _devices[deviceId] = new Device(_tenantId, SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
         return (_tenantId, deviceId, secret);
     }
 

@@ -26,7 +26,7 @@ signingKey.ImportFromPem(File.ReadAllText(signingKeyPath));
 // --- Identity ---
 
 app.MapPost("/v1/devices/enrol", (EnrolRequest body) =>
-    cloud.Enrol(body.EnrolmentCode, body.DeviceName, body.DeviceCohort) is { } enrolled
+    cloud.Enrol(body.EnrolmentCode) is { } enrolled
         ? Results.Ok(new { tenantId = enrolled.TenantId, deviceId = enrolled.DeviceId, deviceSecret = enrolled.Secret })
         : Results.Problem(title: "Unknown enrolment code.", statusCode: StatusCodes.Status403Forbidden));
 
@@ -51,12 +51,13 @@ app.Use(async (HttpContext ctx, RequestDelegate next) =>
 IngestionState ingestion = new(signingKey);
 // Other customers' labelled uploads, which the shared model learns from beside this tenant's.
 if (builder.Configuration["training"] is { } training)
-    ingestion.Store(Guid.NewGuid(), Guid.NewGuid(), JsonSerializer.Deserialize<List<CloudEnvelope>>(File.ReadAllText(training))!);
+    ingestion.Store(Guid.NewGuid(), Guid.NewGuid(), JsonSerializer.Deserialize<List<CloudEnvelope>>(File.ReadAllText(training),
+        new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip })!);
 app.MapIngestion(ingestion);
 app.MapRelay(cloud, new RelayState());
 app.MapVault(cloud);
 
 app.Run();
 
-internal sealed record EnrolRequest(string? EnrolmentCode, string? DeviceName, string? DeviceCohort);
+internal sealed record EnrolRequest(string? EnrolmentCode);
 internal sealed record TokenRequest(Guid DeviceId, string? DeviceSecret);

@@ -66,13 +66,6 @@ public static class VaultEndpoints
             return Results.NoContent();
         });
 
-        app.MapPost("/v1/vault/wraps", (HttpContext ctx, WrapsRequest body) =>
-        {
-            if (!store.Vaults.TryGetValue(Caller(ctx).TenantId, out TenantVault? vault)) return Results.NotFound();
-            lock (vault) vault.Wraps.AddRange(body.Wraps ?? []);
-            return Results.NoContent();
-        });
-
         app.MapPost("/v1/vault/records", (HttpContext ctx, PutRecordsRequest body) =>
         {
             Caller caller = Caller(ctx);
@@ -127,7 +120,6 @@ public static class VaultEndpoints
 
     private sealed record CreateVaultRequest(SignedVaultLink? Genesis, List<EpochKeyWrap>? SeedWraps, string? RecoveryLookupId, string? RecoveryBlob);
     private sealed record AppendLinkRequest(SignedVaultLink? Link, List<EpochKeyWrap>? Wraps);
-    private sealed record WrapsRequest(List<EpochKeyWrap>? Wraps);
     private sealed record RecordIn(string RecordId, string Kind, int Epoch, string Payload);
     private sealed record PutRecordsRequest(List<RecordIn>? Records);
     private sealed record LinkRequestBody(VaultLinkRequest? Request);

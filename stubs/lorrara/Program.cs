@@ -14,7 +14,7 @@ string storePath = builder.Configuration["store"] ?? throw new ArgumentException
 builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
 
 WebApplication app = builder.Build();
-JsonSerializerOptions json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+JsonSerializerOptions json = new(JsonSerializerDefaults.Web) { WriteIndented = true, ReadCommentHandling = JsonCommentHandling.Skip };
 Lock storeLock = new();
 
 // Every call carries the API key.

@@ -110,7 +110,6 @@ async Task<HttpResponseMessage> CallAsync(HttpMethod method, string url, object?
     {
         using HttpRequestMessage request = new(method, url);
         if (body is not null) request.Content = JsonContent.Create(body, options: json);
-        request.Headers.Authorization = http.DefaultRequestHeaders.Authorization;
         HttpResponseMessage response = await http.SendAsync(request);
         if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0) return response.EnsureSuccessStatusCode();
 

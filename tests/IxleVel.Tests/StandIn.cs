@@ -17,20 +17,12 @@ public sealed class StandIn : IDisposable
     /// <param name="environment">Variables set for its process, e.g. XDG_DATA_HOME for a data root of its own.</param>
     public StandIn(string folder, string assembly, IReadOnlyDictionary<string, string> environment, params string[] args)
     {
-        using (TcpListener probe = new(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-        Url = "http://127.0.0.1:" + Port;
-
-        // The stand-in's build output beside this one's: <root>/stubs/<folder>/bin/<configuration>/<framework>.
-        DirectoryInfo bin = new(AppContext.BaseDirectory);
-        string dll = Path.GetFullPath(Path.Combine(bin.FullName, "../../../../../stubs", folder, "bin",
-            bin.Parent!.Name, bin.Name, assembly + ".dll"));
+        int port = FreePort();
+        Url = "http://127.0.0.1:" + port;
+        string dll = Dll(folder, assembly);
         ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
-            ArgumentList = { dll, "--port", Port.ToString() },
+            ArgumentList = { dll, "--port", port.ToString() },
             WorkingDirectory = Path.GetDirectoryName(dll)!,
         };
         foreach (string arg in args) info.ArgumentList.Add(arg);
@@ -42,7 +34,7 @@ public sealed class StandIn : IDisposable
             try
             {
                 using TcpClient client = new();
-                client.Connect(IPAddress.Loopback, Port);
+                client.Connect(IPAddress.Loopback, port);
                 return;
             }
             catch (SocketException) { Thread.Sleep(100); }
@@ -51,7 +43,21 @@ public sealed class StandIn : IDisposable
         throw new TimeoutException($"stubs/{folder} did not listen on {Url}");
     }
 
-    public int Port { get; }
+    /// <summary>A loopback port that was free a moment ago.</summary>
+    public static int FreePort()
+    {
+        using TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
+
+    /// <summary>A stand-in's build output beside this one's: &lt;root&gt;/stubs/&lt;folder&gt;/bin/&lt;configuration&gt;/&lt;framework&gt;.</summary>
+    public static string Dll(string folder, string assembly)
+    {
+        DirectoryInfo bin = new(AppContext.BaseDirectory);
+        return Path.GetFullPath(Path.Combine(bin.FullName, "../../../../../stubs", folder, "bin",
+            bin.Parent!.Name, bin.Name, assembly + ".dll"));
+    }
     public string Url { get; }
 
     public void Dispose()

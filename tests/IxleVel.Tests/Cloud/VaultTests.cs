@@ -12,8 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace IxleVel.Tests.Cloud;
 
-/// <summary>The vault between two computers (two stores, each with its own services) through the cloud stand-in.
-/// In the dashboard's collection: the secrets key in the shared data root lives until its host is disposed.</summary>
+/// <summary>The vault between two computers (two stores, each with its own services) through the cloud stand-in.</summary>
 [Collection("dashboard")]
 public sealed class VaultTests : IDisposable
 {

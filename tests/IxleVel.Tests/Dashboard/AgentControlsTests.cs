@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using IxleVel.Agent.Core;
 using IxleVel.Agent.Core.LocalSession;
@@ -25,16 +24,8 @@ public sealed class AgentControlsTests
         File.WriteAllText(activity,
             $$"""[{ "start": "{{start:O}}", "end": "{{start.AddMinutes(20):O}}", "process": "code", "title": "Program.cs" }]""");
 
-        // The stand-in's build output beside this one's: <root>/stubs/agent/bin/<configuration>/<framework>.
-        DirectoryInfo bin = new(AppContext.BaseDirectory);
-        string dll = Path.GetFullPath(Path.Combine(bin.FullName, "../../../../../stubs/agent/bin",
-            bin.Parent!.Name, bin.Name, "IxleVel.AgentStandIn.dll"));
-        ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { dll, "--port", LocalEndpoints.ChoosePort(5190).ToString(), "--activity", activity },
-            Environment = { ["XDG_DATA_HOME"] = temp },
-        };
-        using Process child = Process.Start(info)!;
+        StandIn standIn = new("agent", "IxleVel.AgentStandIn", new Dictionary<string, string> { ["XDG_DATA_HOME"] = temp },
+            "--activity", activity);
         try
         {
             LocalEndpoints endpoints = new(root);
@@ -75,8 +66,7 @@ public sealed class AgentControlsTests
         }
         finally
         {
-            child.Kill(entireProcessTree: true);
-            child.WaitForExit();
+            standIn.Dispose();
             Directory.Delete(temp, recursive: true);
         }
     }

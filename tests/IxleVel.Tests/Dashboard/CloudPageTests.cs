@@ -66,7 +66,7 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
     [Fact]
     public void Connect_upload_refresh_the_licence_and_take_only_a_signed_shared_model()
     {
-        Assert.Contains("Enrolment failed — check the code and URL.", Connect("http://127.0.0.1:1", Code).Markup);
+        Assert.Contains("Enrolment failed — check the code and URL.", Connect("http://127.0.0.1:" + StandIn.FreePort(), Code).Markup);
         var refused = Connect(_cloud.Url, "000-000");
         Assert.Contains("Enrolment failed — check the code and URL.", refused.Markup);
         Assert.False(host.Get<CloudSyncRepository>().GetSettings().IsEnrolled);
@@ -194,12 +194,9 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
 
         public Phone(string pairing, params string[] args)
         {
-            DirectoryInfo bin = new(AppContext.BaseDirectory);
-            string dll = Path.GetFullPath(Path.Combine(bin.FullName, "../../../../../stubs/phone/bin",
-                bin.Parent!.Name, bin.Name, "IxleVel.PhoneStandIn.dll"));
             ProcessStartInfo info = new(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
-                ArgumentList = { dll, "--pairing", pairing },
+                ArgumentList = { StandIn.Dll("phone", "IxleVel.PhoneStandIn"), "--pairing", pairing },
                 RedirectStandardOutput = true,
             };
             foreach (string arg in args) info.ArgumentList.Add(arg);

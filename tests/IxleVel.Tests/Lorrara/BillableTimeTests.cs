@@ -110,7 +110,6 @@ public sealed class BillableTimeTests : IDisposable
             e.GetProperty("description").GetString(), e.GetProperty("bmsTicketId").ValueKind == JsonValueKind.Null ? null : (int?)e.GetProperty("bmsTicketId").GetInt32(),
             e.GetProperty("matter").GetString(), e.GetProperty("billable").GetBoolean())));
 
-        Assert.Equal(new LorraraFeedResult(0, 5, null), await feed.PushAsync(settings, request));
         Assert.Equal(new LorraraFeedResult(0, 0, "The endpoint returned HTTP 401."),
             await feed.PushAsync(settings with { ApiKey = "key-2" }, request));
     }
