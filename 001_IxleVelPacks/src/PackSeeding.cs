@@ -43,13 +43,13 @@ internal static class PackSeeding
                 continue;
             }
 
-            rules.MarkPackRuleSeeded(name);
             rules.CreateRule(
                 name: name,
                 predicate: predicate,
                 targetLabelId: LabelIdFor(catalog, activity),
                 scope: "future_only",
                 priority: priority, enabled: true);
+            rules.MarkPackRuleSeeded(name);
         }
     }
 

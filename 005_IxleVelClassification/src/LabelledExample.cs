@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using IxleVel.Agent.Core.Browser;
 using IxleVel.Agent.Core.Labelling;
 
@@ -32,8 +33,8 @@ public sealed record LabelledExample(
     /// <summary>
     /// The example's field combinations, built on first use.
     /// </summary>
-    private ExampleKeys? _keys;
-    internal ExampleKeys Keys => _keys ??= new ExampleKeys(this);
+    private static readonly ConditionalWeakTable<LabelledExample, ExampleKeys> KeysByExample = new();
+    internal ExampleKeys Keys => KeysByExample.GetValue(this, e => new ExampleKeys(e));
 
     /// <summary>The context key this example contributes to.</summary>
     public string ContextKey => Keys.Context;

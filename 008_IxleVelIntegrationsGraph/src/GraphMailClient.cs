@@ -22,9 +22,11 @@ public sealed class GraphMailClient
     /// <summary>Recent sent messages from the owner's own mailbox — subject and recipient domains, never the body.</summary>
     public async Task<IReadOnlyList<SentMessage>> GetRecentSentMessagesAsync(
         DateTimeOffset since,
+        DateTimeOffset until,
         CancellationToken cancellationToken = default)
     {
-        var filter = $"sentDateTime ge {since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}";
+        var filter = $"sentDateTime ge {since.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}" +
+                     $" and sentDateTime lt {until.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}";
         var url = $"{_baseUrl}/me/mailFolders/SentItems/messages" +
                   $"?$select=sentDateTime,subject,toRecipients,ccRecipients&$top=50&$filter={Uri.EscapeDataString(filter)}";
         return ParseSentMessages(await GetAsync(url, cancellationToken).ConfigureAwait(false), _auth.OwnDomain);

@@ -57,7 +57,7 @@ public sealed class GraphSyncService
         DateTimeOffset dayEnd = dayStart.AddDays(1);
 
         IReadOnlyList<SentMessage> messages = await _mail
-            .GetRecentSentMessagesAsync(dayStart, cancellationToken)
+            .GetRecentSentMessagesAsync(dayStart, dayEnd, cancellationToken)
             .ConfigureAwait(false);
         IReadOnlyList<CalendarEvent> events = await _mail
             .GetCalendarEventsAsync(dayStart, dayEnd, cancellationToken)

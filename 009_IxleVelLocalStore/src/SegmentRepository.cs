@@ -295,7 +295,7 @@ public sealed class SegmentRepository
     }
 
     /// <summary>
-    /// Removes segments whose start is at or after <paramref name="cutoff"/>, along with
+    /// Removes this device's segments whose start is at or after <paramref name="cutoff"/>, along with
     /// their direct annotations. Used to discard the discarded tail behind the runtime's
     /// idle tail-trim. Runs in one transaction; returns the count of segments removed.
     /// </summary>
@@ -303,12 +303,12 @@ public sealed class SegmentRepository
     {
         using var tx = _db.Connection.BeginTransaction();
         var cut = Iso8601.ToText(cutoff);
-        DeleteDependents(tx, "started_at >= $cutoff", ("$cutoff", cut));
+        DeleteDependents(tx, "started_at >= $cutoff AND origin_device_id IS NULL", ("$cutoff", cut));
         int removed;
         using (var cmd = _db.Connection.CreateCommand())
         {
             cmd.Transaction = tx;
-            cmd.CommandText = "DELETE FROM activity_segments WHERE started_at >= $cutoff;";
+            cmd.CommandText = "DELETE FROM activity_segments WHERE started_at >= $cutoff AND origin_device_id IS NULL;";
             cmd.Parameters.AddWithValue("$cutoff", cut);
             removed = cmd.ExecuteNonQuery();
         }

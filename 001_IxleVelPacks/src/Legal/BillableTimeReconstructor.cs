@@ -27,8 +27,8 @@ public static class BillableTimeReconstructor
     {
         int active=block.Sum(b=>b.ActiveSeconds),units=Math.Max(1,(int)Math.Ceiling(active/(double)options.BillingUnitSeconds));
         double hours=Math.Round(units*(options.BillingUnitSeconds/3600.0),2);
-        var first=block[0];bool billable=first.MatterId is not null&&!options.NonBillableActivities!.Contains(first.ActivityType);
-        return new DraftTimeEntry(first.MatterId,first.ActivityType,first.Start,block[^1].End,units,hours,NarrativeFor(first.ActivityType),billable,block.Select(b=>b.SegmentId).ToList());
+        var first=block[0];var activity=first.ActivityType??"unknown";bool billable=first.MatterId is not null&&!options.NonBillableActivities!.Contains(activity);
+        return new DraftTimeEntry(first.MatterId,activity,first.Start,block[^1].End,units,hours,NarrativeFor(activity),billable,block.Select(b=>b.SegmentId).ToList());
     }
     private static List<TimeGap> FindGaps(List<DraftTimeEntry> entries,ReconstructionOptions options)
     {

@@ -24,6 +24,16 @@ public class SuggestionTests
     }
 
     [Fact]
+    public void A_copied_example_has_its_own_context_and_equal_examples_are_equal()
+    {
+        var example = Example("acme", "westlaw.com", 0);
+        Assert.Equal("domain:westlaw.com", example.ContextKey);
+
+        Assert.Equal("domain:westlaw.com#48213", (example with { WorkItem = "48213" }).ContextKey);
+        Assert.Equal(Example("acme", "westlaw.com", 0), example);
+    }
+
+    [Fact]
     public void A_rule_ranks_before_history_and_history_before_nothing()
     {
         Assert.Equal("acme", Suggest([], []).First().LabelId);

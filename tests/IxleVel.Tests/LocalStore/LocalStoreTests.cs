@@ -168,6 +168,25 @@ public sealed class LocalStoreTests : IDisposable
     }
 
     [Fact]
+    public void TailTrimRemovesOnlyThisDevicesSegments()
+    {
+        using var db = Open();
+        var segments = new SegmentRepository(db);
+        var kept = Segment("winword.exe", 0, 10);
+        var trimmed = Segment("winword.exe", 30, 10);
+        var remote = Segment("excel.exe", 40, 10, origin: Guid.NewGuid());
+        segments.InsertSegment(kept);
+        segments.InsertSegment(trimmed);
+        segments.ReplaceRemoteHour(remote.OriginDeviceId!.Value, Start, [remote]);
+        var assignments = new LabelAssignmentRepository(db);
+        assignments.Assign(remote.SegmentId, new LabelCatalogRepository(db).CreateClient("Acme").LabelId, "manual", 1.0);
+
+        Assert.Equal(1, segments.DeleteSegmentsSince(Start.AddMinutes(20)));
+        Assert.Equal([true, false, true], new[] { kept, trimmed, remote }.Select(s => segments.GetSegmentOrigin(s.SegmentId).Exists));
+        Assert.Single(assignments.GetEffectiveAssignments(remote.SegmentId));
+    }
+
+    [Fact]
     public void RemoteDesktopClientTimeTakesTheOverlappingRemoteWork()
     {
         var client = Segment("mstsc.exe", 0, 10);

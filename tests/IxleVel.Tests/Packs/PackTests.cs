@@ -8,7 +8,7 @@ public class PackTests
 {
     private static readonly DateTimeOffset Nine = new(2025, 1, 6, 9, 0, 0, TimeSpan.Zero);
 
-    private static ReconstructionInput Input(int fromMinute, int toMinute, string matter, string activity) =>
+    private static ReconstructionInput Input(int fromMinute, int toMinute, string matter, string? activity) =>
         new(Guid.NewGuid(), Nine.AddMinutes(fromMinute), Nine.AddMinutes(toMinute),
             (toMinute - fromMinute) * 60, matter, activity, "word_processor");
 
@@ -20,9 +20,12 @@ public class PackTests
             Input(0, 10, "ABC-2024-0042", "document_drafting"),
             Input(12, 20, "ABC-2024-0042", "document_drafting"),
             Input(40, 45, "48213", "legal_research"),
+            // An unlabelled input bills nothing.
+            Input(46, 50, "48213", null),
         ]);
 
-        Assert.Equal([(3, 0.3, 2), (1, 0.1, 1)], result.Entries.Select(e => (e.Units, e.Hours, e.SegmentIds.Count)));
+        Assert.Equal([(3, 0.3, 2), (1, 0.1, 1), (1, 0.1, 1)], result.Entries.Select(e => (e.Units, e.Hours, e.SegmentIds.Count)));
+        Assert.Equal(("unknown", "Unknown", false), (result.Entries[2].ActivityType, result.Entries[2].Narrative, result.Entries[2].Billable));
         var gap = Assert.Single(result.Gaps);
         Assert.Equal((Nine.AddMinutes(20), 20), (gap.Start, gap.Minutes));
     }
@@ -32,6 +35,8 @@ public class PackTests
     [InlineData(null, "Budget 2024-05 - Ticket #48213 - Chrome", "INC0012345", "48213")]
     [InlineData(null, "Document1 - Word", "ABC-2024-0042 Lease.docx", "ABC-2024-0042")]
     [InlineData(null, "Inbox - Outlook", null, null)]
+    [InlineData(null, "Reference manual - Word", null, null)]
+    [InlineData(null, "Case Smith v Jones - Word", null, null)]
     public void The_matter_comes_from_the_url_then_the_title_then_the_resource(
         string? url, string title, string? resource, string? matter)
     {

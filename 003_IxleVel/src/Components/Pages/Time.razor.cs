@@ -1,3 +1,4 @@
+using System.Globalization;
 using IxleVel.Integrations.Lorrara;
 using IxleVel.LocalApi.Services;
 using IxleVel.Packs.Legal;
@@ -157,7 +158,7 @@ public class Time : ComponentBase
             builder.AddAttribute(65, "step", "0.1");
             builder.AddAttribute(66, "min", "0");
             builder.AddAttribute(67, "style", "width:5rem");
-            builder.AddAttribute(68, "value", (object)entry.Hours);
+            builder.AddAttribute(68, "value", entry.Hours.ToString(CultureInfo.InvariantCulture));
             builder.AddAttribute(69, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetHours(entry, e.Value?.ToString())));
             builder.CloseElement();
             builder.CloseElement();
@@ -276,7 +277,7 @@ public class Time : ComponentBase
 
     private void SetHours(EntryVm entry, string? value)
     {
-        if (!double.TryParse(value, out var hours) || hours < 0) return;
+        if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var hours) || hours < 0) return;
         entry.Hours = Math.Round(hours, 1);
         Recompute();
     }
