@@ -97,7 +97,7 @@ public sealed class SegmentRepository
                 domain = COALESCE(domain, $domain),
                 resource_name = CASE
                     WHEN context_confidence IS NULL OR context_confidence < $confidence
-                    THEN $resource_name ELSE resource_name END,
+                    THEN COALESCE($resource_name, resource_name) ELSE resource_name END,
                 context_source = CASE
                     WHEN context_confidence IS NULL OR context_confidence < $confidence
                     THEN $source ELSE context_source END,

@@ -33,7 +33,8 @@ public static class BillableTimeReconstructor
     private static List<TimeGap> FindGaps(List<DraftTimeEntry> entries,ReconstructionOptions options)
     {
         var gaps=new List<TimeGap>();
-        for(int i=1;i<entries.Count;i++){var past=entries[i-1].End;var future=entries[i].Start;double seconds=(future-past).TotalSeconds;if(seconds>=options.MinGapSeconds)gaps.Add(new TimeGap(past,future,(int)Math.Round(seconds/60)));}
+        var past=entries.Count>0?entries[0].End:default;
+        for(int i=1;i<entries.Count;i++){var future=entries[i].Start;double seconds=(future-past).TotalSeconds;if(seconds>=options.MinGapSeconds)gaps.Add(new TimeGap(past,future,(int)Math.Round(seconds/60)));if(entries[i].End>past)past=entries[i].End;}
         return gaps;
     }
     private static string NarrativeFor(string activityType)=>Narratives.TryGetValue(activityType,out string? text)?text:Capitalise(activityType.Replace('_',' '));

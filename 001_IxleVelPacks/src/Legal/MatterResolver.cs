@@ -19,7 +19,7 @@ public sealed class MatterResolver
         @"\b[A-Za-z]{2,6}[-/]\d{4}[-/]\d{1,5}\b",
         @"\b\d{4,6}[.\-/]\d{2,5}\b",
         @"#(\d{3,7})",
-        @"(?i)\b(?:matter|ticket|ref|case)\b[ #:]*(?=[A-Za-z.\-/]{0,19}\d)([A-Za-z0-9.\-/]{3,20})",
+        @"(?i)\b(?:matter|ticket|ref|case)(?![A-Za-z])[ #:\-]*(?=[A-Za-z.\-/]{0,19}\d)([A-Za-z0-9.\-/]{3,20})",
     ];
 
     /// <summary>Built-in URL-shape conventions (Kaseya service desk ticket URLs).</summary>

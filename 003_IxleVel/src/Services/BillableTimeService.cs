@@ -49,13 +49,17 @@ public sealed class BillableTimeService
         // Manual time is billable time too. It reaches the reconstructor carrying
         // the ActivityType and matter text the user chose, neither of which a
         // tracked segment has.
+        // An entry across midnight counts on each day for its own part.
+        var dayStart = new DateTimeOffset(day.ToDateTime(TimeOnly.MinValue), offset);
+        var dayEnd = dayStart.AddDays(1);
         var manual = _companion.GetManualEntriesForDay(day, offset)
             .Where(e => e.EndedAt is not null && e.EndedAt > e.StartedAt)
-            .Select(e => new ReconstructionInput(
-                e.EntryId, e.StartedAt.ToLocalTime(), e.EndedAt!.Value.ToLocalTime(),
-                (int)(e.EndedAt.Value - e.StartedAt).TotalSeconds,
+            .Select(e => (Entry: e, Start: e.StartedAt > dayStart ? e.StartedAt : dayStart, End: e.EndedAt < dayEnd ? e.EndedAt!.Value : dayEnd))
+            .Select(c => new ReconstructionInput(
+                c.Entry.EntryId, c.Start.ToLocalTime(), c.End.ToLocalTime(),
+                (int)(c.End - c.Start).TotalSeconds,
                 // The matter text, else the client.
-                e.Project ?? e.Client, e.ActivityType, "manual"))
+                c.Entry.Project ?? c.Entry.Client, c.Entry.ActivityType, "manual"))
             .ToList();
 
         if (segments.Count == 0 && manual.Count == 0)

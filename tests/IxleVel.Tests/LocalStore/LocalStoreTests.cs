@@ -187,6 +187,19 @@ public sealed class LocalStoreTests : IDisposable
     }
 
     [Fact]
+    public void EnrichmentWithoutAResourceKeepsTheOneThereIs()
+    {
+        using var db = Open();
+        var segments = new SegmentRepository(db);
+        var segment = Segment("outlook.exe", 0, 10) with { Context = new ForegroundContext { ProcessName = "outlook.exe", ResourceName = "RE: Matter 48213" } };
+        segments.InsertSegment(segment);
+
+        Assert.True(segments.EnrichSegmentContext(segment.SegmentId, "client.example", null, "graph_mail", 0.8));
+        var enriched = Assert.Single(segments.GetSegmentsBetween(Start, Start.AddHours(1), null)).Context!;
+        Assert.Equal(("client.example", "RE: Matter 48213"), (enriched.Domain, enriched.ResourceName));
+    }
+
+    [Fact]
     public void RemoteDesktopClientTimeTakesTheOverlappingRemoteWork()
     {
         var client = Segment("mstsc.exe", 0, 10);

@@ -76,6 +76,16 @@ public sealed class BillableTimeTests : IDisposable
     }
 
     [Fact]
+    public void A_phone_entry_across_midnight_counts_on_each_day_for_its_own_part()
+    {
+        new CompanionRepository(_db).UpsertManualEntries(
+            [new ManualTimeEntryRow(Guid.NewGuid(), At(23, 30), At(23, 30).AddHours(1), "meeting", "Acme", null, null, null, true, "phone", false, DateTimeOffset.UtcNow)]);
+
+        Assert.Equal((At(23, 30), At(23, 30).AddMinutes(30), 0.5), _billable.GetDay(Day).Entries.Select(e => (e.Start, e.End, e.Hours)).Last());
+        Assert.Equal((At(23, 30).AddHours(1), 0.5), _billable.GetDay(Day.AddDays(1)).Entries.Select(e => (e.End, e.Hours)).Single());
+    }
+
+    [Fact]
     public async Task Send_to_LorraraManager_imports_the_days_entries_once_and_a_wrong_key_is_refused()
     {
         string store = Path.Combine(_folder, "entries.json"), catalogue = Path.Combine(_folder, "catalogue.json");

@@ -28,6 +28,10 @@ public class PackTests
         Assert.Equal(("unknown", "Unknown", false), (result.Entries[2].ActivityType, result.Entries[2].Narrative, result.Entries[2].Billable));
         var gap = Assert.Single(result.Gaps);
         Assert.Equal((Nine.AddMinutes(20), 20), (gap.Start, gap.Minutes));
+
+        // Time inside a longer entry is no gap.
+        Assert.Empty(BillableTimeReconstructor.Reconstruct(
+            [Input(0, 180, "48213", "meeting"), Input(30, 40, "ABC-2024-0042", "email"), Input(120, 130, "ABC-2024-0042", "email")]).Gaps);
     }
 
     [Theory]
@@ -37,6 +41,7 @@ public class PackTests
     [InlineData(null, "Inbox - Outlook", null, null)]
     [InlineData(null, "Reference manual - Word", null, null)]
     [InlineData(null, "Case Smith v Jones - Word", null, null)]
+    [InlineData(null, "Ticket-4821 - Chrome", null, "4821")]
     public void The_matter_comes_from_the_url_then_the_title_then_the_resource(
         string? url, string title, string? resource, string? matter)
     {
