@@ -197,7 +197,13 @@ public sealed class VaultTests : IDisposable
 
 internal static class DevicesPage
 {
-    /// <summary>Presses a button and waits for its handler, which talks to the cloud, to finish.</summary>
-    public static Task PressAsync(this IRenderedComponent<Devices> page, string button) =>
-        page.FindAll("button").With(button).ClickAsync(new MouseEventArgs());
+    /// <summary>
+    /// Presses a button, once the page shows it (an earlier handler's last render may still be on its way),
+    /// and waits for its handler, which talks to the cloud, to finish.
+    /// </summary>
+    public static Task PressAsync(this IRenderedComponent<Devices> page, string button)
+    {
+        page.WaitForAssertion(() => page.FindAll("button").With(button), TimeSpan.FromSeconds(20));
+        return page.FindAll("button").With(button).ClickAsync(new MouseEventArgs());
+    }
 }

@@ -46,7 +46,7 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
         Field(page, "Enrolment code").Change(code);
         Field(page, "Device name").Change("desk-1");
         page.Press("Connect");
-        page.WaitForAssertion(() => Assert.DoesNotContain("Connecting…", page.Markup), TimeSpan.FromSeconds(20));
+        page.WaitForAssertion(() => Assert.Matches("Connected\\. |Enrolment failed", page.Markup), TimeSpan.FromSeconds(20));
         return page;
     }
 
