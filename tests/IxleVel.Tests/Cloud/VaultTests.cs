@@ -106,7 +106,7 @@ public sealed class VaultTests : IDisposable
         officePage.Find("input").Change("Office PC");
         await officePage.PressAsync("Create my vault");
         string recoveryKey = officePage.Find(".secret-key").TextContent;
-        officePage.Press("I've stored it safely");
+        await officePage.PressAsync("I've stored it safely");
         laptopPage.Find("input").Change("Laptop");
         await laptopPage.PressAsync("Show a link code");
         officePage.Find("textarea").Change(laptopPage.Find(".secret-key").TextContent);
@@ -122,7 +122,7 @@ public sealed class VaultTests : IDisposable
         Assert.Equal("Office PC", Assert.Single(timeline, s => s.Device is not null).Device);
 
         // Removed: a new key for the office only; what it writes next the laptop cannot open.
-        officePage.Press("Remove…");
+        await officePage.PressAsync("Remove…");
         await officePage.PressAsync("Remove Laptop");
         var later = office.Record(DateTimeOffset.UtcNow.AddHours(-1), "excel.exe");
         await officePage.PressAsync("Sync now");
@@ -139,7 +139,7 @@ public sealed class VaultTests : IDisposable
             Convert.FromBase64String(r.Payload), VaultCrypto.RecordAad(snapshot.VaultId, r.Epoch, r.AuthorDeviceId, r.Kind, r.RecordId), out _)));
 
         // A new cloud connection (the Cloud page's enrolment) and the recovery key bring it back, with what was written meanwhile.
-        laptopPage.Press("Reconnect and link again");
+        await laptopPage.PressAsync("Reconnect and link again");
         await laptop.EnrolAsync();
         laptopPage = laptop.Devices();
         laptopPage.Find("input[autocomplete=off]").Change(recoveryKey);
@@ -148,7 +148,7 @@ public sealed class VaultTests : IDisposable
         await officePage.PressAsync("Sync now");
         Assert.Equal(2, officePage.FindAll("table.segments tbody tr").Count);
 
-        officePage.Press("Delete…");
+        await officePage.PressAsync("Delete…");
         await officePage.PressAsync("Delete the vault");
         await laptopPage.PressAsync("Sync now");
         Assert.Contains("Your vault was deleted", laptopPage.Markup);

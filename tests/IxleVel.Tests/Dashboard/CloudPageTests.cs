@@ -142,7 +142,7 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
 
         Field(page, "Enrolment code (optional)").Change(Code);
         page.Press("Pair a phone");
-        Assert.StartsWith("data:image/png;base64,", page.Find("img.qr").GetAttribute("src"));
+        Assert.StartsWith("data:image/png;base64,", page.WaitForElement("img.qr").GetAttribute("src"));
         string pairing = page.Find("details pre").TextContent;
         string state = Path.Combine(_temp, "phone.json");
 
@@ -180,9 +180,9 @@ public sealed class CloudPageTests(DashboardHost host) : IDisposable
         page.Press("Unpair");
         Await(page, "Phone unpaired.");
         page.Press("Pair a phone");
-        Assert.NotEmpty(page.FindAll("img.qr"));
+        page.WaitForElement("img.qr");
         page.Press("Cancel pairing");
-        Assert.Empty(page.FindAll("img.qr"));
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("img.qr")));
         Assert.Null(host.Get<CompanionSyncService>().CurrentPairing);
     }
 
