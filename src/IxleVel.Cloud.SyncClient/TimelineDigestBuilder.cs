@@ -12,7 +12,7 @@ namespace IxleVel.Cloud.SyncClient;
 /// the companion syncs. This is the single place the desktop's reporting model is
 /// mapped onto the shared contracts; everything else handles the documents opaquely.
 ///
-/// INVARIANT (RPT-009): The digest only ever contains reporting output — totals,
+/// INVARIANT: The digest only ever contains reporting output — totals,
 /// bucketed classification, project/task associations, and bounded titles. No
 /// window position, URL path, screenshot, key, or keystroke exists in
 /// <see cref="ActivitySegment"/> or here. Extend the model rather than the mapping if
@@ -23,8 +23,7 @@ public static class TimelineDigestBuilder
 {
     /// <summary>
     /// The source value reported for every desktop-derived segment. Exposed so callers and tests
-    /// can distinguish derived desktop segments from edges the companion authored
-    /// (`full-ixlevel-cloud-brief.md` §5.3).
+    /// can distinguish derived desktop segments from edges the companion authored.
     /// </summary>
     public const string DesktopSource = "desktop";
     /// <summary>Source value for time entered by hand.</summary>
@@ -54,7 +53,7 @@ public static class TimelineDigestBuilder
         foreach (var segment in segments.OrderBy(s => s.StartedAt))
         {
             var labels = assignments.TryGetValue(segment.SegmentId, out var found) ? found : Array.Empty<EffectiveAssignment>();
-            var isDesktop = segment.Kind == SegmentKind.Active;
+            var isActive = segment.Kind == SegmentKind.Active;
 
             reported.Add(new DigestSegment
             {
@@ -65,15 +64,14 @@ public static class TimelineDigestBuilder
                 Source = DesktopSource,
 
                 // Only active desktop work carries an application context.
-                Application = isDesktop ? segment.Context?.ProcessName : null,
-                ApplicationFamily = isDesktop ? segment.Context?.ApplicationFamily : null,
+                Application = isActive ? segment.Context?.ProcessName : null,
+                ApplicationFamily = isActive ? segment.Context?.ApplicationFamily : null,
 
                 // `title` is reported for desktop segments only when title
                 // reporting is enabled.
-                Title = isDesktop && includeTitles ? segment.Context?.WindowTitle : null,
+                Title = isActive && includeTitles ? segment.Context?.WindowTitle : null,
 
-                // Labels ride along so the companion can group and query locally
-                // (full-brief §5.3).
+                // Labels ride along so the companion can group and query locally.
                 ActivityType = LabelName(labels, LabelKind.ActivityType),
                 Client = LabelName(labels, LabelKind.Client),
                 Project = LabelName(labels, LabelKind.Project),

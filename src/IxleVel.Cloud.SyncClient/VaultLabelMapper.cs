@@ -5,8 +5,7 @@ using IxleVel.SharedContracts;
 namespace IxleVel.Cloud.SyncClient;
 
 /// <summary>
-/// Translates desktop label ids to the companion's name-shaped references and back
-/// (<c>full-ixlevel-cloud-brief.md</c> §5.3–§5.4).
+/// Translates desktop label ids to the companion's name-shaped references and back.
 ///
 /// A desktop project or task label is widened with its parent context (client, and for a
 /// task also its project) when named for the vault. The client, project and task maps are
