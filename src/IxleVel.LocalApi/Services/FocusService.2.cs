@@ -70,13 +70,13 @@ public sealed class FocusService {
 				distractions.Add(cur.Context!.ProcessName);
 		}
 
-		List<int> longest = blocks.Select(b => b.ActiveSeconds).OrderBy(x => x).ToList();
+		List<int> blockSeconds = blocks.Select(b => b.ActiveSeconds).OrderBy(x => x).ToList();
 		return new FocusReportDto(
 			day,
 			switches,
 			rapid,
-			longest.Count > 0 ? longest[^1] : 0,
-			longest.Count > 0 ? longest[longest.Count / 2] : 0,
+			blockSeconds.Count > 0 ? blockSeconds[^1] : 0,
+			blockSeconds.Count > 0 ? blockSeconds[blockSeconds.Count / 2] : 0,
 			blocks.Where(b => b.ActiveSeconds >= 60).OrderByDescending(b => b.ActiveSeconds).Take(20).ToList(),
 			perProcess.Where(kv => kv.Value.departures >= 2)
 				.Select(kv => new ReturnToTaskDto(kv.Key, kv.Value.departures, kv.Value.returns, kv.Value.away.Count > 0 ? kv.Value.away.OrderBy(x => x).ElementAt(kv.Value.away.Count / 2) : 0))

@@ -63,12 +63,12 @@ public sealed class ReportService
             {
                 var chain = assignmentsBySegment.TryGetValue(segment.SegmentId, out var eff)
                     ? eff
-                    : (IReadOnlyList<EffectiveAssignment>)Array.Empty<EffectiveAssignment>();
+                    : Array.Empty<EffectiveAssignment>();
 
                 var project = chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Project)?.Label;
                 var client = chain.FirstOrDefault(e => e.Label.Kind == LabelKind.Client)?.Label.Name
-                             ?? (project?.ProjectId is { } pid && clientIdByProjectId.TryGetValue(pid, out var tc)
-                                 && labelNamesByClientId.TryGetValue(tc, out var n) ? n : null);
+                             ?? (project?.ProjectId is { } pid && clientIdByProjectId.TryGetValue(pid, out var clientId)
+                                 && labelNamesByClientId.TryGetValue(clientId, out var n) ? n : null);
 
                 items.Add(new ReportItem(
                     Day: day,
