@@ -94,9 +94,8 @@ public static class SuggestionEngine
         // rule is the person saying exactly what they call this kind of work.
         AddRuleSources(segment, rules, labelLookup, accumulator);
 
-        var key = Normalise(workItem);
         AddHistorySources(
-            key,
+            Normalise(workItem),
             workItem,
             history,
             e => e.Keys.WorkItem,
@@ -112,7 +111,7 @@ public static class SuggestionEngine
             context?.ResourceName,
             history,
             e => e.Keys.Resource,
-            minEntries: 2,                          // one labelling is not yet a habit
+            minEntries: MinHistoryEntries,          // one labelling is not yet a habit
             sourceType: "resource_history",
             ResourceHistoryMaxWeight,
             (resource, label, n, m) => $"You labelled '{resource}' as {label} {n} of {m} times.",
@@ -124,7 +123,7 @@ public static class SuggestionEngine
             context?.Domain,
             history,
             e => e.Keys.Domain,
-            minEntries: 2,                          // same habit, on a site
+            minEntries: MinHistoryEntries,          // same habit, on a site
             sourceType: "domain_history",
             DomainHistoryMaxWeight,
             (domain, label, n, m) => $"You labelled activity on '{domain}' as {label} {n} of {m} times.",
@@ -143,7 +142,7 @@ public static class SuggestionEngine
                 SegmentGrouper.TitleStem(windowTitle),
                 history,
                 e => e.Keys.ProgramTitle,
-                minEntries: 2,
+                minEntries: MinHistoryEntries,
                 sourceType: "title_history",
                 TitleHistoryMaxWeight,
                 (stem, label, n, m) => $"You labelled '{stem}' in {context.ProcessName} as {label} {n} of {m} times.",
@@ -161,7 +160,7 @@ public static class SuggestionEngine
                     parts.Site,
                     history,
                     e => e.Keys.Site,
-                    minEntries: 2,
+                    minEntries: MinHistoryEntries,
                     sourceType: "site_history",
                     DomainHistoryMaxWeight,
                     (name, label, n, m) => $"You labelled pages of {name} as {label} {n} of {m} times.",
@@ -182,7 +181,7 @@ public static class SuggestionEngine
                 context.ProcessName,
                 history,
                 e => e.Keys.Process,
-                minEntries: 3,
+                minEntries: MinAppHistoryEntries,
                 sourceType: "app_history",
                 AppHistoryMaxWeight,
                 (process, label, n, m) => $"You labelled time in {process} as {label} {n} of {m} times.",
