@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace IxleVel.LocalApi.Components.Pages;
 
 /// <summary>
-/// Owner-configurable integrations surface. v1: Microsoft 365 (Graph) metadata enrichment. The owner registers
+/// Owner-configurable integrations surface. Microsoft 365 (Graph) metadata enrichment. The owner registers
 /// their own Entra app (so consent/audit stays under their control — see
 /// <c>docs/integrations/microsoft365-setup.md</c>), pastes the client/tenant IDs here, and connects. While
 /// connected, the agent syncs today every 30 minutes unless automatic sync is switched off on this page;
@@ -25,13 +25,13 @@ public class Integrations : ComponentBase
     [Inject] private AgentControlClient Agent { get; set; } = null!;
     [Inject] private LorraraCatalogueService LorraraCatalogue { get; set; } = null!;
 
-    private bool _tsEnabled;
-    private string _tsUrl = "";
-    private string _tsApiKey = "";
-    private string _tsEngineer = "";
-    private string? _tsMessage;
-    private bool _tsSyncing;
-    private string? _tsSyncMessage;
+    private bool _lorraraEnabled;
+    private string _lorraraUrl = "";
+    private string _lorraraApiKey = "";
+    private string _lorraraEngineer = "";
+    private string? _lorraraMessage;
+    private bool _lorraraSyncing;
+    private string? _lorraraSyncMessage;
 
     private string _clientId = "";
     private string _tenantId = "";
@@ -231,8 +231,8 @@ public class Integrations : ComponentBase
         builder.OpenElement(114, "label");
         builder.OpenElement(115, "input");
         builder.AddAttribute(116, "type", "checkbox");
-        builder.AddAttribute(117, "checked", _tsEnabled);
-        builder.AddAttribute(118, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _tsEnabled = (bool)(e.Value ?? false)));
+        builder.AddAttribute(117, "checked", _lorraraEnabled);
+        builder.AddAttribute(118, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _lorraraEnabled = (bool)(e.Value ?? false)));
         builder.CloseElement();
         builder.AddMarkupContent(119, "\n            Enable the feed");
         builder.CloseElement();
@@ -243,8 +243,8 @@ public class Integrations : ComponentBase
         builder.OpenElement(123, "input");
         builder.AddAttribute(124, "placeholder", "LorraraManager URL (https://lorrara.example)");
         builder.AddAttribute(125, "size", "45");
-        builder.AddAttribute(126, "value", BindConverter.FormatValue(_tsUrl));
-        builder.AddAttribute(127, "onchange", EventCallback.Factory.CreateBinder(this, value => _tsUrl = value, _tsUrl));
+        builder.AddAttribute(126, "value", BindConverter.FormatValue(_lorraraUrl));
+        builder.AddAttribute(127, "onchange", EventCallback.Factory.CreateBinder(this, value => _lorraraUrl = value, _lorraraUrl));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
@@ -255,16 +255,16 @@ public class Integrations : ComponentBase
         builder.AddAttribute(132, "placeholder", "API key");
         builder.AddAttribute(133, "type", "password");
         builder.AddAttribute(134, "size", "30");
-        builder.AddAttribute(135, "value", BindConverter.FormatValue(_tsApiKey));
-        builder.AddAttribute(136, "onchange", EventCallback.Factory.CreateBinder(this, value => _tsApiKey = value, _tsApiKey));
+        builder.AddAttribute(135, "value", BindConverter.FormatValue(_lorraraApiKey));
+        builder.AddAttribute(136, "onchange", EventCallback.Factory.CreateBinder(this, value => _lorraraApiKey = value, _lorraraApiKey));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.AddMarkupContent(137, "\n        ");
         builder.OpenElement(138, "input");
         builder.AddAttribute(139, "placeholder", "Engineer (your email)");
         builder.AddAttribute(140, "size", "28");
-        builder.AddAttribute(141, "value", BindConverter.FormatValue(_tsEngineer));
-        builder.AddAttribute(142, "onchange", EventCallback.Factory.CreateBinder(this, value => _tsEngineer = value, _tsEngineer));
+        builder.AddAttribute(141, "value", BindConverter.FormatValue(_lorraraEngineer));
+        builder.AddAttribute(142, "onchange", EventCallback.Factory.CreateBinder(this, value => _lorraraEngineer = value, _lorraraEngineer));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
@@ -275,11 +275,11 @@ public class Integrations : ComponentBase
         builder.AddAttribute(147, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveLorrara));
         builder.AddContent(148, "Save");
         builder.CloseElement();
-        if (_tsMessage != null)
+        if (_lorraraMessage != null)
         {
             builder.OpenElement(149, "span");
             builder.AddAttribute(150, "class", "note");
-            builder.AddContent(151, _tsMessage);
+            builder.AddContent(151, _lorraraMessage);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -289,14 +289,14 @@ public class Integrations : ComponentBase
         builder.AddAttribute(155, "class", "form-row");
         builder.OpenElement(156, "button");
         builder.AddAttribute(157, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SyncCatalogue));
-        builder.AddAttribute(158, "disabled", _tsSyncing);
-        builder.AddContent(159, _tsSyncing ? "Syncing…" : "Sync catalogue from LorraraManager");
+        builder.AddAttribute(158, "disabled", _lorraraSyncing);
+        builder.AddContent(159, _lorraraSyncing ? "Syncing…" : "Sync catalogue from LorraraManager");
         builder.CloseElement();
-        if (_tsSyncMessage != null)
+        if (_lorraraSyncMessage != null)
         {
             builder.OpenElement(160, "span");
             builder.AddAttribute(161, "class", "note");
-            builder.AddContent(162, _tsSyncMessage);
+            builder.AddContent(162, _lorraraSyncMessage);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -308,11 +308,11 @@ public class Integrations : ComponentBase
         var config = ConfigStore.Load();
         _clientId = config?.ClientId ?? "";
         _tenantId = config?.TenantId ?? "";
-        var tsCfg = Lorrara.Load();
-        _tsEnabled = tsCfg.Enabled;
-        _tsUrl = tsCfg.BaseUrl;
-        _tsApiKey = tsCfg.ApiKey;
-        _tsEngineer = tsCfg.Engineer;
+        var lorraraSettings = Lorrara.Load();
+        _lorraraEnabled = lorraraSettings.Enabled;
+        _lorraraUrl = lorraraSettings.BaseUrl;
+        _lorraraApiKey = lorraraSettings.ApiKey;
+        _lorraraEngineer = lorraraSettings.Engineer;
         await LoadGraphAuto();
         await Auth.RefreshAccountAsync();
     }
@@ -321,24 +321,24 @@ public class Integrations : ComponentBase
     {
         Lorrara.Save(new LorraraSettings
         {
-            Enabled = _tsEnabled,
-            BaseUrl = _tsUrl.Trim(),
-            ApiKey = _tsApiKey.Trim(),
-            Engineer = _tsEngineer.Trim()
+            Enabled = _lorraraEnabled,
+            BaseUrl = _lorraraUrl.Trim(),
+            ApiKey = _lorraraApiKey.Trim(),
+            Engineer = _lorraraEngineer.Trim()
         });
-        _tsMessage = "Saved.";
+        _lorraraMessage = "Saved.";
     }
 
     private async Task SyncCatalogue()
     {
-        _tsSyncing = true;
-        _tsSyncMessage = null;
+        _lorraraSyncing = true;
+        _lorraraSyncMessage = null;
         try
         {
             var outcome = await LorraraCatalogue.SyncAsync();
-            _tsSyncMessage = outcome.Message;
+            _lorraraSyncMessage = outcome.Message;
         }
-        finally { _tsSyncing = false; }
+        finally { _lorraraSyncing = false; }
     }
 
     private async Task LoadGraphAuto()

@@ -33,10 +33,10 @@ public partial class Reports : ComponentBase
     /// </summary>
     private void Load()
     {
-        DateOnly? back = _period == "month" ? _from.AddMonths(-1) : null;
-        DateOnly? lastbackTo = _period == "month" ? _from.AddDays(-1) : null;
+        DateOnly? previousFrom = _period == "month" ? _from.AddMonths(-1) : null;
+        DateOnly? previousTo = _period == "month" ? _from.AddDays(-1) : null;
 
-        (_report, _items) = ReportData.Build(_from, _to, _by, _thenBy, back, lastbackTo);
+        (_report, _items) = ReportData.Build(_from, _to, _by, _thenBy, previousFrom, previousTo);
     }
 
     /// <summary>
