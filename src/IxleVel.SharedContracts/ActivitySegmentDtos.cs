@@ -70,7 +70,7 @@ public sealed record VaultSegment
 public sealed record VaultSegmentHour
 {
     [JsonPropertyName("v")]
-    public int Version { get; init; } = 1;
+    public int Version { get; init; } = VaultSchema.Version;
 
     [JsonPropertyName("hour")]
     public required DateTimeOffset Hour { get; init; }
@@ -83,7 +83,7 @@ public sealed record VaultSegmentHour
 public sealed record VaultLabelSet
 {
     [JsonPropertyName("v")]
-    public int Version { get; init; } = 1;
+    public int Version { get; init; } = VaultSchema.Version;
 
     [JsonPropertyName("segment_id")]
     public required Guid SegmentId { get; init; }

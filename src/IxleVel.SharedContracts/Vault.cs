@@ -25,7 +25,7 @@ public sealed record VaultLinkCode
 {
     private const string Prefix = "ixlevel-link:";
 
-    [JsonPropertyName("v")] public int Version { get; init; } = 1;
+    [JsonPropertyName("v")] public int Version { get; init; } = VaultSchema.Version;
     [JsonPropertyName("request_id")] public required Guid RequestId { get; init; }
     [JsonPropertyName("device_id")] public required Guid DeviceId { get; init; }
     [JsonPropertyName("name")] public required string Name { get; init; }
@@ -57,7 +57,7 @@ public sealed record VaultLinkCode
         {
             var c = JsonSerializer.Deserialize<VaultLinkCode>(
                 VaultSchema.FromBase64Url(text.Substring(Prefix.Length)), VaultSchema.Json);
-            if (c is null || c.Version != 1 || c.RequestId == Guid.Empty || c.DeviceId == Guid.Empty
+            if (c is null || c.Version != VaultSchema.Version || c.RequestId == Guid.Empty || c.DeviceId == Guid.Empty
                 || VaultSchema.FromBase64Url(c.Fingerprint).Length != 32)
                 return false;
             code = c;

@@ -13,7 +13,7 @@ public static class VaultChain
         return Sign(new VaultLinkBody
         {
             VaultId = vaultId, TenantId = tenantId, Seq = 0, Prev = null,
-            Action = "genesis", Member = founder, Recovery = recovery,
+            Action = VaultActions.Genesis, Member = founder, Recovery = recovery,
             Epoch = 1, SignerDeviceId = founder.DeviceId, CreatedAt = now,
         }, founderKeys);
     }
@@ -23,7 +23,7 @@ public static class VaultChain
         return Sign(new VaultLinkBody
         {
             VaultId = state.VaultId, TenantId = state.TenantId, Seq = state.Length, Prev = state.HeadHash,
-            Action = "add", Member = member, Epoch = state.Epoch,
+            Action = VaultActions.Add, Member = member, Epoch = state.Epoch,
             SignerDeviceId = signerDeviceId, CreatedAt = now,
         }, signerKeys);
     }
@@ -33,7 +33,7 @@ public static class VaultChain
         return Sign(new VaultLinkBody
         {
             VaultId = state.VaultId, TenantId = state.TenantId, Seq = state.Length, Prev = state.HeadHash,
-            Action = "remove", RemovedDeviceId = deviceId, Epoch = state.Epoch + 1,
+            Action = VaultActions.Remove, RemovedDeviceId = deviceId, Epoch = state.Epoch + 1,
             SignerDeviceId = signerDeviceId, CreatedAt = now,
         }, signerKeys);
     }
@@ -46,7 +46,7 @@ public static class VaultChain
         {
             var signed = links[i];
             var body = signed.TryReadBody();
-            if (body is null || body.Version != 1) return Fail($"Link {i} is unreadable.");
+            if (body is null || body.Version != VaultSchema.Version) return Fail($"Link {i} is unreadable.");
             if (body.Seq != i || body.TenantId != tenantId) return Fail($"Link {i} is out of sequence or belongs to another organisation.");
             byte[] canonical;
             byte[] signature;
@@ -61,7 +61,7 @@ public static class VaultChain
             }
             if (i == 0)
             {
-                if (body.Action != "genesis" || body.Prev is not null || body.Epoch != 1
+                if (body.Action != VaultActions.Genesis || body.Prev is not null || body.Epoch != 1
                     || body.Member is null || body.Member.DeviceId == Guid.Empty
                     || body.Recovery is null || body.Recovery.DeviceId != Guid.Empty
                     || body.SignerDeviceId != body.Member.DeviceId
@@ -82,13 +82,13 @@ public static class VaultChain
                     return Fail($"Link {i} has an invalid signature.");
                 switch (body.Action)
                 {
-                    case "add":
+                    case VaultActions.Add:
                         if (body.Member is null || body.Member.DeviceId == Guid.Empty
                             || body.Epoch != state.Epoch || state.EverMember(body.Member.DeviceId))
                             return Fail($"Link {i} is not a valid add.");
                         state.AddMember(body.Member);
                         break;
-                    case "remove":
+                    case VaultActions.Remove:
                         if (body.RemovedDeviceId is not { } removed || !state.IsMember(removed)
                             || body.Epoch != state.Epoch + 1 || state.Members.Count <= 1)
                             return Fail($"Link {i} is not a valid remove.");

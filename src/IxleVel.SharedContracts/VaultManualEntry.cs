@@ -6,7 +6,7 @@ namespace IxleVel.SharedContracts;
 public sealed record VaultManualEntry
 {
     [JsonPropertyName("v")]
-    public int Version { get; init; } = 1;
+    public int Version { get; init; } = VaultSchema.Version;
 
     [JsonPropertyName("source")]
     public required string Source { get; init; }

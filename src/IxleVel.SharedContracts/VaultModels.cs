@@ -36,7 +36,7 @@ public sealed record VaultMemberKeys
 public sealed record VaultLinkBody
 {
     [JsonPropertyName("v")]
-    public int Version { get; init; } = 1;
+    public int Version { get; init; } = VaultSchema.Version;
 
     [JsonPropertyName("vault_id")]
     public required Guid VaultId { get; init; }

@@ -19,7 +19,7 @@ public static class VaultEndpoints
         {
             Caller caller = Caller(ctx);
             VaultLinkBody? genesis = body.Genesis?.TryReadBody();
-            if (body.Genesis is null || genesis is null || genesis.Seq != 0 || genesis.Prev is not null || genesis.Action != "genesis"
+            if (body.Genesis is null || genesis is null || genesis.Seq != 0 || genesis.Prev is not null || genesis.Action != VaultActions.Genesis
                 || genesis.TenantId != caller.TenantId || genesis.Member?.DeviceId != caller.DeviceId || string.IsNullOrEmpty(body.RecoveryLookupId))
                 return Problem(StatusCodes.Status400BadRequest, "The vault's first link is not a genesis from this device.");
             TenantVault vault = new(genesis.VaultId, body.RecoveryLookupId, body.RecoveryBlob ?? "");
@@ -150,7 +150,7 @@ public static class VaultEndpoints
             Links.Add(signed);
             Wraps.AddRange(wraps);
             Epoch = Math.Max(Epoch, body.Epoch);
-            if (body.Action == "remove" && body.RemovedDeviceId is { } removed) Removed.Add(removed);
+            if (body.Action == VaultActions.Remove && body.RemovedDeviceId is { } removed) Removed.Add(removed);
         }
     }
 }
