@@ -3,10 +3,10 @@ using Microsoft.Data.Sqlite;
 
 namespace IxleVel.LocalStore;
 
-/// Local Secrets Vault state (one row — sub 1.30).
+/// Local Secrets Vault state (one row).
 /// This Mac contributes its enrolment device key for the vault it belongs to;
 /// the member list and the per-epoch keys come from the server (wrapped to the device
-/// key). BOTH are cached ENCRYPTED (sub 1.34 phase 1): <see cref="DeviceKeysEnc"/> via
+/// key). BOTH are cached ENCRYPTED: <see cref="DeviceKeysEnc"/> via
 /// the app's protection next to the device store's key file, <see cref="EpochKeysEnc"/>
 /// under the device key — none of it plaintext in the user-readable database.
 public sealed record VaultState(
@@ -27,7 +27,7 @@ public sealed record VaultState(
 /// A named device in the vault (server-stored plaintext names, cached locally).
 public sealed record VaultDeviceName(Guid DeviceId, string Name);
 
-/// <summary>Vault access over SQLite (<c>§1.30</c>, <c>§1.33</c>).</summary>
+/// <summary>Vault access over SQLite.</summary>
 public sealed class VaultRepository
 {
     private readonly LocalDatabase db;
@@ -135,7 +135,7 @@ ON CONFLICT(device_id) DO UPDATE SET name = $name, updated_at = $now;
         return result;
     }
 
-    // ---- change detection (§1.31, §1.33): which local values the Mac already has on
+    // ---- change detection: which local values the Mac already has on
     // the server — value-less content digests only ("h1:"), never the values.
 
     public IReadOnlyDictionary<string, string> GetHashes(string kind)
@@ -169,7 +169,7 @@ ON CONFLICT(kind, record_id) DO UPDATE SET hash = $hash, updated_at = $now;
         tx.Commit();
     }
 
-    /// <summary>TTL prune (§1.33): drops digests not updated since <paramref name="olderThan"/>,
+    /// <summary>TTL prune: drops digests not updated since <paramref name="olderThan"/>,
     /// so those entries are offered again on the next sync.</summary>
     public void PruneHashes(DateTimeOffset olderThan)
     {

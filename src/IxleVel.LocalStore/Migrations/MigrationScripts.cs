@@ -82,7 +82,7 @@ internal static class MigrationScripts
         CREATE INDEX ix_transitions_occurred ON activity_transitions (occurred_at);
 
         -- Fixed-window input aggregates (counts only, spec 2.3). Present for future
-        -- finer-grained aggregation; not written in Milestone 1 (counts live inline on
+        -- finer-grained aggregation; not written (counts live inline on
         -- activity_segments).
         CREATE TABLE input_aggregates (
             aggregate_id            TEXT PRIMARY KEY,
@@ -218,7 +218,7 @@ internal static class MigrationScripts
         """;
 
     private const string Labelling = """
-        -- Milestones 2+3: browser context on segments and label-assignment soft removal.
+        -- Browser context on segments and label-assignment soft removal.
 
         -- Active-tab domain from the browser extension. LOCAL_PERSONAL — local only.
         ALTER TABLE activity_segments ADD COLUMN domain TEXT;
@@ -253,7 +253,7 @@ internal static class MigrationScripts
         """;
 
     private const string Suggestions = """
-        -- Milestone 5: the classification suggestion loop — every suggestion shown to the
+        -- The classification suggestion loop — every suggestion shown to the
         -- user, and what the user did with it (the feedback signal models learn from).
 
         CREATE TABLE classification_suggestions (
@@ -287,7 +287,7 @@ internal static class MigrationScripts
         """;
 
     private const string CloudSync = """
-        -- Milestone 4: opt-in cloud synchronisation. Cloud sync is OFF by default; a single
+        -- Opt-in cloud synchronisation. Cloud sync is OFF by default; a single
         -- settings row holds enrolment state. The upload queue stores the fully-derived,
         -- cloud-safe envelope JSON so the user can inspect exactly what will leave the machine
         -- (spec §2.4) BEFORE it is uploaded — nothing here is raw local data.
